@@ -1,0 +1,61 @@
+/*
+ * Wraps a BOOLEAN (tag 1) whose content is a single byte. Reading constructors accept any content
+ * length once the tag matches, and the bool constructor writes 1 for true and 0 for false.
+ */
+namespace Jaldelio.ASN1
+{
+    using System.IO;
+
+    public class ASN1bool : ASN1Object
+    {
+        /// <summary>
+        /// Copies the other object's content first. It then throws ASN1ObjectNotFoundException if
+        /// that object's tag is not 1; the message joins two looked-up text parts with the found
+        /// and expected tags.
+        /// </summary>
+        public ASN1bool(ASN1Object obj) : base(TAG, obj.getValue())
+        {
+            if (obj.getTag() != TAG)
+            {
+                object[] objArray1 = new object[] { EncodedStrings.Get(1484827905), obj.getTag(), EncodedStrings.Get(1484828021), TAG };
+                throw new ASN1ObjectNotFoundException(string.Concat(objArray1));
+            }
+        }
+
+        public ASN1bool(BinaryReader ins) : base(ins)
+        {
+            if (this.getTag() != TAG)
+            {
+                object[] objArray1 = new object[] { EncodedStrings.Get(1484827905), this.getTag(), EncodedStrings.Get(1484828021), TAG };
+                throw new ASN1ObjectNotFoundException(string.Concat(objArray1));
+            }
+        }
+
+        public ASN1bool(bool b) : base(TAG, null)
+        {
+            byte[] buffer;
+            (buffer = new byte[1])[0] = b ? ((byte) 1) : ((byte) 0);
+            this.setValue(buffer);
+        }
+
+        public ASN1bool(byte[] btContent, int offset, int length) : base(btContent, offset, length)
+        {
+            if (this.getTag() != TAG)
+            {
+                object[] objArray1 = new object[] { EncodedStrings.Get(1484827905), this.getTag(), EncodedStrings.Get(1484828021), TAG };
+                throw new ASN1ObjectNotFoundException(string.Concat(objArray1));
+            }
+        }
+
+        /// <summary>
+        /// True only when the first byte is exactly 1, so 0xFF or any other nonzero byte reads as
+        /// false; empty content makes the index throw.
+        /// </summary>
+        public bool getboolValue()
+        {
+            return (this.getValue()[0] == 1);
+        }
+
+        public static byte TAG = 1;
+    }
+}

@@ -1,0 +1,13 @@
+/// <summary>
+/// Holds only static fields: a reader, raw bytes, a seed, an offset, a key, and an int-to-string
+/// dictionary created with capacity 86.
+/// </summary>
+internal static class EncodedStrings
+{
+    private static System.IO.BinaryReader reader;
+    private static byte[] rawData;
+    private static short seed;
+    private static int offset;
+    private static byte[] key;
+    private static readonly System.Collections.Generic.Dictionary<int, string> cache = new System.Collections.Generic.Dictionary<int, string>(86);
+}

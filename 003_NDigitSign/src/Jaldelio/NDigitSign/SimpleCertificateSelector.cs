@@ -1,0 +1,36 @@
+using System;
+using System.Windows.Forms;
+using System.Runtime.InteropServices;
+using Jaldelio.NCryptoki;
+using X509Certificate = System.Security.Cryptography.X509Certificates.X509Certificate;
+using X509Certificate2 = System.Security.Cryptography.X509Certificates.X509Certificate2;
+
+namespace Jaldelio.NDigitSign
+{
+    [Guid("C8035DA2-BE08-4466-B90C-DC16521BD2F7")]
+	[ComVisible(true)]
+    [ClassInterface(ClassInterfaceType.AutoDual)]
+    public class SimpleCertificateSelector : ICertificateSelector
+	{
+        public CertificateInfo Select(Session session) 
+        {
+            CryptokiCollection c = new CryptokiCollection();
+            c.Add(new ObjectAttribute(AttributeType.Class, ObjectClass.Certificate));
+            c.Add(new ObjectAttribute(AttributeType.CertificateType, CertificateType.X509));
+
+            CryptokiCollection certs = session.Objects.Find(c, 100);
+
+            if (certs.Count == 0)
+                return null;
+
+            SelectionDialog dialog = new SelectionDialog(certs.GetEnumerator());
+            if (dialog.ShowDialog() == DialogResult.OK)
+            {
+                Certificate cert = (Certificate)dialog.SelectedItem;
+                return new CertificateInfo() { id = cert.ID, rawValue = cert.CertificateValue };
+            }
+
+            return null;
+        }
+	}
+}

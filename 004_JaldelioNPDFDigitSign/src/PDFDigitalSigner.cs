@@ -1,0 +1,511 @@
+using System;
+using System.IO;
+using System.Data;
+using System.Drawing;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+
+using Jaldelio.NDigitSign;
+
+using iTextSharp0.text;
+using iTextSharp0.text.pdf;
+using System.Collections.Generic;
+
+using Org.BouncyCastle.Cms;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.X509.Store;
+using Org.BouncyCastle.X509;
+using Org.BouncyCastle.Asn1.Cms;
+using IAttributeTable = Org.BouncyCastle.Asn1.Cms.IAttributeTable;
+
+
+using System.Runtime.InteropServices;
+
+
+
+
+namespace Jaldelio.NPDFDigitSign
+{
+	/// <summary>
+	/// This interface lists the methods and properties of PDFDigitalSigner.
+	/// This is a workaround to be able to apply the GUID attribute in Visual Studio .NET.
+	/// The GUID is used to define the COM interface.
+	/// </summary>
+	[Guid("72B608B3-D787-47EA-A2FB-8A1DF9EC3E54")]
+	interface IPDFDigitalSigner
+	{	
+		void SignPDFFile(string sourceFilename, ICertificateSelector selector, string destinationFilename);		
+		
+		DigitalSigner DigitalSigner { get; set; }
+		bool AddCACertificate { get; set; }
+		string SignatureMessage { get; set; }
+		string SignatureReason { get; set; }
+		string SignatureContact { get; set; }
+		string SignatureLocation { get; set; }
+		bool SignatureVisible { get; set; }
+		int SignatureOnPage { get; set; }
+        int SignaturePositionLowerLeftX { get; set; }
+        int SignaturePositionLowerLeftY { get; set; }
+        int SignaturePositionUpperRightX { get; set; }
+        int SignaturePositionUpperRightY { get; set; }
+		bool CAdES { get; set; }		
+		TSAClient TsaClient { get; set; }
+		System.Drawing.Image SignatureImg { get; set; }
+		string OwnerPassword { get; set; }
+		float FontSize { get; set; }
+	}
+		
+	/// <summary>
+	/// PDFDigitalSigner provides methods to digitally sign PDF Files.
+	/// </summary>
+	[
+	Guid("7548C013-6C23-4304-BD02-AB631BD4E05E"),
+	ClassInterface(ClassInterfaceType.AutoDual),
+	ComVisible(true)
+	]
+	public class PDFDigitalSigner: IPDFDigitalSigner
+	{   
+		private DigitalSigner digitalSigner;
+		private bool addCACertificate;							
+		private string signatureMessage;
+		private string signatureReason;
+		private string signatureContact;
+		private string signatureLocation;
+		private bool signatureVisible;				
+		private int signatureOnPage;
+        private int signaturePositionLowerLeftX;
+        private int signaturePositionLowerLeftY;
+        private int signaturePositionUpperRightX;
+        private int signaturePositionUpperRightY;
+		private bool cades;
+		private TSAClient tsaClient;		
+		private float fontSize = 7f;
+		private System.Drawing.Image signatureImg;
+
+        private string ownerPasswordSourceFilename;
+		private const int SIGNATURESIZE = 9000; 
+		
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="PDFDigitalSigner"/> class.
+        /// </summary>
+        public PDFDigitalSigner()
+        {			
+		}
+				
+        /// <summary>
+        /// Initializes a new instance of the <see cref="PDFDigitalSigner"/> class.
+        /// </summary>
+        /// <param name="digitalSigner">The digital signer.</param>
+		public PDFDigitalSigner(DigitalSigner digitalSigner)
+		{			
+			this.digitalSigner = digitalSigner;
+		}
+		
+        //PROPERTIES
+        #region Properties				
+        /// <summary>
+        /// Gets or sets the digital signer.
+        /// </summary>
+        /// <value>The digital signer.</value>
+		public DigitalSigner DigitalSigner
+		{
+			get{return this.digitalSigner;}
+			set{this.digitalSigner = value;}
+		}
+		
+        /// <summary>
+        /// Gets or sets a value indicating whether to add CA certificate.
+        /// </summary>
+        /// <value>
+        ///     <c>true</c> if adding CA certificate; otherwise, <c>false</c>.
+        /// </value>
+        public bool AddCACertificate
+        {
+            get{ return this.addCACertificate;}
+            set{this.addCACertificate = value;}
+        }		
+		
+		
+        /// <summary>
+        /// Gets or sets the signature message.
+        /// </summary>
+        /// <value>The signature message.</value>
+        public string SignatureMessage
+        {
+            get{ return this.signatureMessage;}
+            set{this.signatureMessage = value;}
+        }
+
+        /// <summary>
+        /// Gets or sets the signature reason.
+        /// </summary>
+        /// <value>The signature reason.</value>
+        public string SignatureReason
+        {
+            get{ return this.signatureReason;}
+            set{this.signatureReason = value;}
+        }
+        
+        /// <summary>
+        /// Gets or sets the signature contact.
+        /// </summary>
+        /// <value>The signature contact.</value>
+        public string SignatureContact
+        {
+            get{ return this.signatureContact;}
+            set{this.signatureContact = value;}
+        }
+        
+        /// <summary>
+        /// Gets or sets the signature location.
+        /// </summary>
+        /// <value>The signature location.</value>
+        public string SignatureLocation
+        {
+            get{ return this.signatureLocation;}
+            set{this.signatureLocation = value;}
+        }
+        
+        /// <summary>
+        /// Gets or sets a value indicating whether the signature appearance is visible.
+        /// </summary>
+        /// <value>
+        ///     <c>true</c> if signature appearance is visible; otherwise, <c>false</c>.
+        /// </value>
+        public bool SignatureVisible
+        {
+            get{ return this.signatureVisible;}
+            set{this.signatureVisible = value;}
+        }
+		
+
+        /// <summary>
+        /// Specifies on which page should be appeared the signature appearance.
+        /// </summary>
+        /// <value>The signature on page.</value>
+        public int SignatureOnPage
+        {
+            get{ return this.signatureOnPage;}
+            set{this.signatureOnPage = value;}
+        }	
+		
+        public int SignaturePositionLowerLeftX
+        {
+            get { return this.signaturePositionLowerLeftX; }
+            set { this.signaturePositionLowerLeftX = value; }
+        }
+
+        public int SignaturePositionLowerLeftY
+        {
+            get { return this.signaturePositionLowerLeftY; }
+            set { this.signaturePositionLowerLeftY = value; }
+        }
+
+        public int SignaturePositionUpperRightX
+        {
+            get { return this.signaturePositionUpperRightX; }
+            set { this.signaturePositionUpperRightX = value; }
+        }
+
+        public int SignaturePositionUpperRightY
+        {
+            get { return this.signaturePositionUpperRightY; }
+            set { this.signaturePositionUpperRightY = value; }
+        }
+					
+		
+		/// <summary>
+		/// Gets or sets a value indicating whether CAdES should be used.
+		/// </summary>
+		/// <value><c>true</c> if CAdES should be used; otherwise, <c>false</c>.</value>
+		public bool CAdES
+		{
+			get{ return this.cades;}
+			set{this.cades = value;}
+		}
+		
+
+		
+		/// <summary>
+		/// TSAClient used to add a timestamp to the signature.
+		/// </summary>
+		/// <value>The TSA client.</value>
+		public TSAClient TsaClient
+		{
+			get{return this.tsaClient;}
+			set{this.tsaClient = value;}
+		}
+		
+		/// <summary>
+		/// Gets or sets the signature image.
+		/// </summary>
+		/// <value>The signature image.</value>
+		public System.Drawing.Image SignatureImg
+		{
+			get{return this.signatureImg;}
+			set{this.signatureImg = value;}
+		}
+
+        /// <summary>
+        /// Gets or sets the owner password for encrypted PDF files.
+        /// </summary>
+        /// <value>The owner password.</value>
+        public string OwnerPassword
+        {
+            get { return this.ownerPasswordSourceFilename; }
+            set { this.ownerPasswordSourceFilename = value; }
+        }
+		
+        /// <summary>
+        /// The font size used for signature message.
+        /// </summary>
+        /// <value>The font size.</value>
+		public float FontSize
+		{
+			get{return this.fontSize;}
+			set{this.fontSize = value;}
+		}
+
+        #endregion
+
+        #region Methods
+
+        public const int LastPage = -1;
+        public const int Auto = -1;
+
+        /// <summary>
+        /// Signs a PDF file.
+        /// </summary>
+        /// <param name="sourceFilename">The source filename.</param>
+        /// <param name="selector">The selector.</param>
+        /// <param name="destinationFilename">The destination filename.</param>
+		public void SignPDFFile(string sourceFilename, ICertificateSelector selector, string destinationFilename)
+		{
+            iTextSharp0.text.pdf.PdfReader reader;
+
+            if (ownerPasswordSourceFilename == null || ownerPasswordSourceFilename.Length == 0)
+            {
+                reader = new iTextSharp0.text.pdf.PdfReader(sourceFilename);
+            }
+            else
+            {
+                reader = new iTextSharp0.text.pdf.PdfReader(sourceFilename, System.Text.Encoding.ASCII.GetBytes(ownerPasswordSourceFilename));
+            }
+
+            // create the stamper
+            iTextSharp0.text.pdf.PdfStamper stamper;
+            FileStream fs = null;
+            try
+            {
+                stamper = iTextSharp0.text.pdf.PdfStamper.CreateSignature(reader, fs = new FileStream(destinationFilename, FileMode.Create, FileAccess.Write), '\0', null, true);
+            }
+            catch (iTextSharp0.text.DocumentException ex)
+            {
+                if (fs != null)
+                {
+                    fs.Close();
+                    File.Delete(destinationFilename);                    
+                }
+
+                reader.Close();
+
+                if (ownerPasswordSourceFilename == null || ownerPasswordSourceFilename.Length == 0)
+                {
+                    reader = new iTextSharp0.text.pdf.PdfReader(sourceFilename);
+                }
+                else
+                {
+                    reader = new iTextSharp0.text.pdf.PdfReader(sourceFilename, System.Text.Encoding.ASCII.GetBytes(ownerPasswordSourceFilename));
+                }
+
+                stamper = iTextSharp0.text.pdf.PdfStamper.CreateSignature(reader, new FileStream(destinationFilename, FileMode.Create, FileAccess.Write), '\0', null, false);
+            }
+
+			SignPDFFile(reader, stamper, selector);
+		}
+
+        /// <summary>
+        /// Sign PDF file from one stream to another.
+        /// </summary>
+        public void SignPDFFile(Stream sourceStream, ICertificateSelector selector, Stream destinationStream)
+        {
+            iTextSharp0.text.pdf.PdfReader reader;
+
+            if (ownerPasswordSourceFilename == null || ownerPasswordSourceFilename.Length == 0)
+            {
+                reader = new iTextSharp0.text.pdf.PdfReader(sourceStream);
+            }
+            else
+            {
+                reader = new iTextSharp0.text.pdf.PdfReader(sourceStream, System.Text.Encoding.ASCII.GetBytes(ownerPasswordSourceFilename));
+            }
+
+            // create the stamper
+            iTextSharp0.text.pdf.PdfStamper stamper;
+
+            try
+            {
+                stamper = iTextSharp0.text.pdf.PdfStamper.CreateSignature(reader, destinationStream, '\0', null, true);
+            }
+            catch (iTextSharp0.text.DocumentException ex)
+            {
+                reader.Close();
+
+                if (ownerPasswordSourceFilename == null || ownerPasswordSourceFilename.Length == 0)
+                {
+                    reader = new iTextSharp0.text.pdf.PdfReader(sourceStream);
+                }
+                else
+                {
+                    reader = new iTextSharp0.text.pdf.PdfReader(sourceStream, System.Text.Encoding.ASCII.GetBytes(ownerPasswordSourceFilename));
+                }
+
+                stamper = iTextSharp0.text.pdf.PdfStamper.CreateSignature(reader, destinationStream, '\0', null, false);
+            }
+
+            SignPDFFile(reader, stamper, selector);
+        }
+
+        /// <summary>
+        /// Signs the PDF file.
+        /// </summary>
+        /// <param name="reader">inputstream of the PDF file.</param>
+        /// <param name="stamper">outpustream of the PDF file.</param>
+        /// <param name="selector">A ICertificateSelector implementation to select a certificate from the session.</param>
+        private void SignPDFFile(iTextSharp0.text.pdf.PdfReader reader, iTextSharp0.text.pdf.PdfStamper stamper, ICertificateSelector selector)
+        {
+            // select the certificate
+            CertificateInfo certInfo = selector.Select(digitalSigner.Session);
+            iTextSharp0.text.Image img = null;
+
+            if (signatureImg != null)
+            {
+                img = iTextSharp0.text.Image.GetInstance(signatureImg, BaseColor.WHITE);
+            }
+
+            if (certInfo == null)
+            {
+                throw new DigitalSignatureException(-2147483544);
+            }
+
+            int fileLength = reader.FileLength;
+
+            System.Security.Cryptography.X509Certificates.X509Certificate2 cert = new System.Security.Cryptography.X509Certificates.X509Certificate2(certInfo.rawValue);
+
+            Org.BouncyCastle.X509.X509CertificateParser certParser = new Org.BouncyCastle.X509.X509CertificateParser();
+            Org.BouncyCastle.X509.X509Certificate[] chain = new Org.BouncyCastle.X509.X509Certificate[] { certParser.ReadCertificate(cert.RawData) };
+
+
+            iTextSharp0.text.pdf.PdfSignatureAppearance signatureAppearance = stamper.SignatureAppearance;
+
+            signatureAppearance.SignDate = DateTime.Now;
+            signatureAppearance.Reason = signatureReason;
+            signatureAppearance.Contact = signatureContact;
+            signatureAppearance.Location = signatureLocation;
+            signatureAppearance.CertificationLevel = iTextSharp0.text.pdf.PdfSignatureAppearance.NOT_CERTIFIED;            
+
+            int signaturePagenumber = this.signatureOnPage;
+            if (signaturePagenumber < 1)
+            {
+                signaturePagenumber = reader.NumberOfPages;
+            }
+            else if (signaturePagenumber > reader.NumberOfPages)
+            {
+                signaturePagenumber = reader.NumberOfPages;
+            }           
+
+            if (this.signaturePositionLowerLeftX == PDFDigitalSigner.Auto ||
+                this.signaturePositionLowerLeftY == PDFDigitalSigner.Auto ||
+                this.signaturePositionUpperRightX == PDFDigitalSigner.Auto ||
+                this.signaturePositionUpperRightY == PDFDigitalSigner.Auto)
+            {
+                iTextSharp0.text.Rectangle pagesize = reader.GetPageSize(signaturePagenumber);
+
+                this.signaturePositionLowerLeftX = (int)(pagesize.Width / 2);
+                this.signaturePositionLowerLeftY = 30;
+                this.signaturePositionUpperRightX = (int)(pagesize.Width - 30);
+                this.signaturePositionUpperRightY = 80;
+            }          
+
+            signatureAppearance.SetVisibleSignature(new iTextSharp0.text.Rectangle(this.signaturePositionLowerLeftX, this.signaturePositionLowerLeftY, this.signaturePositionUpperRightX, this.signaturePositionUpperRightY), signaturePagenumber, null);
+
+            signatureAppearance.SetCrypto(null, chain, null, null);
+            signatureAppearance.Acro6Layers = true;
+
+
+            signatureAppearance.Layer2Font = iTextSharp0.text.FontFactory.GetFont("Helvetica", this.fontSize);
+            
+
+            if (this.signatureMessage != null)
+            {
+                signatureAppearance.Layer2Text = this.signatureMessage;
+            }
+
+            if (img == null)
+            {
+                signatureAppearance.Render = iTextSharp0.text.pdf.PdfSignatureAppearance.SignatureRender.Description;
+            }
+            else
+            {
+                signatureAppearance.Render = iTextSharp0.text.pdf.PdfSignatureAppearance.SignatureRender.GraphicAndDescription;
+                signatureAppearance.SignatureGraphic = img;
+            }
+
+
+            
+            // Now the crypto dictionary
+            iTextSharp0.text.pdf.PdfSignature dic = new iTextSharp0.text.pdf.PdfSignature(iTextSharp0.text.pdf.PdfName.ADOBE_PPKMS,                                              
+                cades ? new PdfName("ETSI.CAdES.detached") : PdfName.ADBE_PKCS7_DETACHED);
+
+            dic.Date = new iTextSharp0.text.pdf.PdfDate(signatureAppearance.SignDate);                        
+            dic.Name = iTextSharp0.text.pdf.PdfPKCS7.GetSubjectFields(chain[0]).GetField("CN");            
+
+            if (signatureAppearance.Reason != null)
+                dic.Reason = signatureAppearance.Reason;
+            if (signatureAppearance.Location != null)
+                dic.Location = signatureAppearance.Location;
+            
+            signatureAppearance.CryptoDictionary = dic;
+                        
+
+            // Set the size of the signature field
+            Dictionary<iTextSharp0.text.pdf.PdfName, int> exc = new Dictionary<iTextSharp0.text.pdf.PdfName, int>();
+            exc[iTextSharp0.text.pdf.PdfName.CONTENTS] = PDFDigitalSigner.SIGNATURESIZE * 2 + 2;
+            signatureAppearance.PreClose(exc);            
+
+            // Configure Digital Signer
+            digitalSigner.AddCACertificate = addCACertificate;
+            digitalSigner.TsaClient = this.tsaClient;
+            digitalSigner.CAdES = this.cades;
+            digitalSigner.Multisignature = false;
+            digitalSigner.Detached = true;
+                        
+
+            // Copy ByteRange-marked region to another stream
+            MemoryStream byteRangeStream = new MemoryStream();
+
+            byte[] buf = new byte[8192];
+            Stream rg = signatureAppearance.GetRangeStream();
+            int tempBytes = 0;
+            while ((tempBytes = rg.Read(buf, 0, 8192)) > 0)
+            {
+                byteRangeStream.Write(buf, 0, tempBytes);
+            }
+
+
+            // Sign ByteRange
+            byte[] signedBytes = digitalSigner.Sign(byteRangeStream.ToArray(), certInfo).ToByteArray();
+
+            // Place normalized signature into PDF
+            byte[] outc = new byte[PDFDigitalSigner.SIGNATURESIZE];
+
+            PdfDictionary dic2 = new PdfDictionary();
+
+            Array.Copy(signedBytes, 0, outc, 0, signedBytes.Length);
+            dic2.Put(iTextSharp0.text.pdf.PdfName.CONTENTS, new PdfString(outc).SetHexWriting(true));
+            signatureAppearance.Close(dic2);
+        }
+        #endregion
+    }	
+}

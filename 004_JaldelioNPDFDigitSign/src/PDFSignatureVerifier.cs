@@ -1,0 +1,138 @@
+using System;
+using System.IO;
+using System.Collections.Generic;
+using System.Text;
+using Org.BouncyCastle.Asn1.Cms;
+using Org.BouncyCastle.Cms;
+using Org.BouncyCastle.X509.Store;
+using iTextSharp0.text.pdf;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.X509;
+using Jaldelio.NDigitSign;
+
+namespace Jaldelio.NPDFDigitSign
+{
+
+	public class PDFSignatureVerifier
+	{		
+		PdfReader reader;
+		List<String> signatures;
+		AcroFields af;
+		byte[] pdf;
+		
+        /// <summary>
+        /// Loads the PDF file that will be verified for signatures.
+        /// </summary>
+        /// <param name="pdf">The PDF as bytearray.</param>
+        /// <returns>The number of signatures to be verified.</returns>
+        /// <exception cref="PdfException">Thrown when a general iTextSharp exception occurs.</exception>
+		public Int32 Load(byte[] pdf)
+		{		
+			this.pdf = pdf;
+			reader = new iTextSharp0.text.pdf.PdfReader(pdf);
+			af = reader.AcroFields;
+
+			signatures = af.GetSignatureNames();
+			return signatures.Count;
+		}
+		
+        /// <summary>
+        /// Gets the number of signatures.
+        /// </summary>
+        /// <value>The signature count.</value>
+		public int SignatureCount
+		{
+            get { return this.signatures.Count; }
+		}
+
+        /// <summary>
+        /// Gets the sub filter.
+        /// </summary>
+        /// <param name="index">The index.</param>
+        /// <returns>The subfilter.</returns>
+        public string GetSubFilter(Int32 index)
+        {
+            String fieldname = signatures[index];            
+            return af.GetSignatureDictionary(fieldname).Get(PdfName.SUBFILTER).ToString();
+        }
+
+
+        /// <summary>
+		/// Gets the raw signed document.
+		/// </summary>
+		/// <param name="index">The index.</param>
+		/// <returns>The signed document</returns>
+		public SignedDocument GetSignatureRaw(Int32 index)
+		{
+			String fieldname = signatures[index];
+			PdfDictionary v = af.GetSignatureDictionary(fieldname); 
+			
+            PdfString sig = (PdfString)v.Get(PdfName.CONTENTS);
+			
+            Byte[] signedbytes = sig.GetBytes();
+            
+            SignedDocument signature = SignedDocument.FromByteArray(signedbytes);
+			
+            return signature;
+		}
+
+        /// <summary>
+        /// Gets the signed document, with a valid message digest.
+        /// </summary>
+        /// <param name="index">The index.</param>
+        public SignedDocument GetSignature(Int32 index)
+        {
+            String fieldname = signatures[index];
+            PdfDictionary v = af.GetSignatureDictionary(fieldname);
+            PdfString sig = (PdfString)v.Get(PdfName.CONTENTS);
+
+            PdfArray ranges = (PdfArray)v.Get(PdfName.BYTERANGE);
+                                   
+            if (ranges == null || ranges.Size < 2 || ranges.Size % 2 != 0)
+            {
+                throw new ArgumentException("Invalid ByteRange in signature dictionary.");
+            }
+
+            MemoryStream bs = new MemoryStream();
+            for (int i = 0; i < ranges.Size; i += 2)
+            {
+                PdfNumber startNumber = ranges.GetAsNumber(i);
+                PdfNumber lengthNumber = ranges.GetAsNumber(i + 1);
+                if (startNumber == null || lengthNumber == null)
+                {
+                    throw new ArgumentException("Invalid ByteRange in signature dictionary.");
+                }
+
+                long start = startNumber.LongValue;
+                long length = lengthNumber.LongValue;
+                if (start < 0 || length < 0 || start > pdf.Length || length > pdf.Length - start)
+                {
+                    throw new ArgumentException("ByteRange exceeds the document length.");
+                }
+
+                bs.Write(pdf, (int)start, (int)length);
+            }
+            
+
+            CmsSignedData signature = new CmsSignedData(sig.GetBytes());
+            SignedData s = SignedData.GetInstance(signature.ContentInfo.Content);
+
+            SignedData signatureToVerify = new SignedData(s.DigestAlgorithms, new ContentInfo(CmsObjectIdentifiers.Data,
+                new DerOctetString(bs.ToArray())), s.Certificates, s.CRLs, s.SignerInfos);
+            
+            ContentInfo ci2 = new ContentInfo(CmsObjectIdentifiers.SignedData, signatureToVerify);
+
+            try
+            {
+                return SignedDocument.FromByteArray(ci2.GetEncoded());    
+            }
+            catch (Exception ex)
+            {
+                return null;    
+            }
+            
+            
+        }
+	}
+}
