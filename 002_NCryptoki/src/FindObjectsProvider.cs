@@ -8,7 +8,7 @@ using Jaldelio.NCryptoki.Native;
 /// <summary>
 ///   Provides access to the Cryptoki object search functions.
 /// </summary>
-internal sealed class FindObjectsProvider : INCryptokiMngd
+internal sealed partial class NativeCryptokiProxy : INCryptokiMngd
 {
     /// <summary>
     ///   Initializes a search for token and session objects that match a template.
@@ -20,7 +20,7 @@ internal sealed class FindObjectsProvider : INCryptokiMngd
     {
         System.Diagnostics.Trace.TraceError("C_FindObjectsInit entering");
         // Copy to attribute array
-        eAttribute[] eAttrs = new eAttribute[attrs.Count];
+        NativeAttribute[] eAttrs = new NativeAttribute[attrs.Count];
 
         CopyAttributesToNative(attrs, eAttrs);
         // Call core
@@ -45,7 +45,7 @@ internal sealed class FindObjectsProvider : INCryptokiMngd
         int[] handles = new int[maxHandles];
         int hitNum = 0;
         int ret = PKCS11.C_FindObjects(session, handles, maxHandles, ref hitNum);
-        if (ret != NCryptokiErrors.CKR_OK)
+        if (ret != CryptokiException.CKR_OK)
         {
             System.Diagnostics.Trace.TraceError("C_FindObjects returning " + ret.ToString());
             return ret;

@@ -58,7 +58,7 @@ namespace Jaldelio.NCryptoki
                 int iCertType = CertificateType;
                 foreach (System.Reflection.MemberInfo mem in info)
                 {
-                    string name = mem.Name.Replace("CKC_", string.Empty);
+                    string name = mem.Name;
                     int val = (int)type.InvokeMember(name, (System.Reflection.BindingFlags.GetField | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public), null, null, null);
                     if (val == iCertType)
                         return name.Substring(4);

@@ -152,7 +152,7 @@ namespace Jaldelio.NCryptoki
                 {
                     try
                     {
-                        string name = mem.Name.Replace("CKR_", string.Empty);
+                        string name = mem.Name;
                         int val = (int)type.InvokeMember(name, (BindingFlags.GetField | BindingFlags.Static | BindingFlags.Public), null, null, null);
                         if (m_nErrCode == val)
                             return name.Substring(4);

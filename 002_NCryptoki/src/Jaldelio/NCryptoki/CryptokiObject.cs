@@ -237,7 +237,7 @@ namespace Jaldelio.NCryptoki
                 System.Reflection.MemberInfo[] info = type.GetMembers(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public);
                 foreach (System.Reflection.MemberInfo mem in info)
                 {
-                    string name = mem.Name.Replace("CKO_", string.Empty);
+                    string name = mem.Name;
                     int val = (int)type.InvokeMember(name, (System.Reflection.BindingFlags.GetField | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public), null, null, null);
                     if (this.classCode == val)
                         return name.Substring(4);
