@@ -3,7 +3,7 @@
  * input with leading zero bytes to a multiple of eight, then turns each 8-byte block into six
  * 11-bit word indexes holding 64 data bits plus a 2-bit checksum. Lookups in both directions go
  * through itos and stoi, which split the comma-separated string from HRFDictionary.GetWords on
- * every call and use one-based positions. Decoding works on an instance: the constructor stores
+ * every call and use zero-based positions. Decoding works on an instance: the constructor stores
  * the split words, and decode rebuilds eight bytes from each group of six.
  */
 using System;
@@ -258,18 +258,18 @@ namespace Jaldelio.RFC2289 {
 		}
 
 		/// <summary>
-		/// Maps a one-based index to a word: the dictionary string is split on commas, and index n
-		/// returns element n - 1.
+		/// Maps a zero-based index to a word: the dictionary string is split on commas, and index n
+		/// returns element n.
 		/// </summary>
 		private static string itos(int itos_index) {
 			string lists = HRFDictionary.GetWords();
 			string[] itosList = lists.Split(',');
-			return itosList[ itos_index - 1 ];
+			return itosList[ itos_index ];
 		}
 
 		/// <summary>
 		/// Reverse lookup: scans the comma-split list comparing upper-cased forms, so matching
-		/// ignores case, and returns the one-based position, or -1 when nothing matches.
+		/// ignores case, and returns the zero-based position, or -1 when nothing matches.
 		/// </summary>
 		private static int stoi(string stoi_index) {
 			string lists = HRFDictionary.GetWords();
@@ -277,7 +277,7 @@ namespace Jaldelio.RFC2289 {
 			int i = 0;
 			for( ; ( i < stoiList.Length ) && ( !stoiList[ i ].ToUpper().Equals( stoi_index.ToUpper() ) )  ; i++ ) ;
 			if( i < stoiList.Length )
-				return ( i + 1 );
+				return i;
 			else
 				return -1;
 		}

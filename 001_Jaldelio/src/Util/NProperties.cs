@@ -158,9 +158,9 @@ namespace Jaldelio.Util {
                 // <key, value> normal type
                 // Extracts the location of a property key, value delimeter.
                 int keyPos;
-                // The key runs from pos to the first space, tab or form feed that is not escaped;
-                // on a backslash the scan jumps over the next character, so an escaped blank stays
-                // in the key.
+                // The key runs from pos to the first '=', ':', space, tab or form feed that is not
+                // escaped; on a backslash the scan jumps over the next character, so an escaped
+                // separator stays in the key.
                 for ( keyPos = pos; keyPos < PropLength; keyPos++ ) 
 				{
 					char cch = PropLine[ keyPos ];	
@@ -170,7 +170,7 @@ namespace Jaldelio.Util {
 						continue;
 					}
 						
-					if( " \t\f".IndexOf( cch ) != -1 )
+					if( "=: \t\f".IndexOf( cch ) != -1 )
 						break;
 				}
 
