@@ -35,9 +35,8 @@ internal sealed partial class NativeCryptokiProxy
         {
             PKCS11.Attach(strCryptokiLib);
         }
-        catch (Exception ex)
+        catch (Exception)
         {
-            System.Diagnostics.Trace.TraceError("Attach2NativeCryptoki: " + ex.Message);
             return CryptokiException.CKR_INTERNAL_PKCS11_ERROR;
         }
         return CryptokiException.CKR_OK;

@@ -40,9 +40,9 @@ public static class SoftToken
         using (Process p = Process.Start(info))
         {
             p.StandardOutput.ReadToEndAsync();
-            string err = p.StandardError.ReadToEndAsync().Result;
+            System.Threading.Tasks.Task<string> err = p.StandardError.ReadToEndAsync();
             if (!p.WaitForExit(60000)) { p.Kill(); throw new TimeoutException(file); }
-            if (p.ExitCode != 0) throw new Exception(file + " " + args + ": " + err);
+            if (p.ExitCode != 0) throw new Exception(file + " " + args + ": " + err.Result);
         }
     }
 
