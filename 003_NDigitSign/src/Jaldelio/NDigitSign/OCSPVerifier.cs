@@ -108,7 +108,7 @@ namespace Jaldelio.NDigitSign
         {
             OcspResp response = new OcspResp(data);
             RevocationStatus retVal = RevocationStatus.Unknown;
-            if (response.Status == OcspRespGenerator.Successful)
+            if (response.Status == OCSPRespGenerator.Successful)
             {
                 BasicOcspResp basicResponse = (BasicOcspResp)response.GetResponseObject();
 
@@ -241,7 +241,7 @@ namespace Jaldelio.NDigitSign
                 X509Name issuerName = issuerCert.IssuerDN;
 
                 byte[] issuerNameHash = DigestUtilities.CalculateDigest(digestName, issuerName.GetEncoded());
-                byte[] issuerKey = issuerCert.GetExtensionValue(I18N.strings.GetString("OCSPVerifier_OID_2_5_29_35")).GetOctets();
+                byte[] issuerKey = AuthorityKeyIdentifier.GetInstance(Asn1Object.FromByteArray(issuerCert.GetExtensionValue(I18N.strings.GetString("OCSPVerifier_OID_2_5_29_35")).GetOctets())).GetKeyIdentifier();
 
                 return new CertID(digestAlgorithm, new DerOctetString(issuerNameHash), new DerOctetString(issuerKey), serialNumber);
             }

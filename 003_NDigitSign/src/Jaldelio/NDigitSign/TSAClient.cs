@@ -67,7 +67,7 @@ namespace Jaldelio.NDigitSign {
     /// <summary>
     /// Time-Stamp protocol. Establish connection, form and send request and process response.
     /// </summary>
-    /// <param name="digest">The SHA256 hash of the data that we wish to time-stamp.</param>
+    /// <param name="digest">The SHA-1 or SHA-256 hash of the data that we wish to time-stamp.</param>
     /// <returns>A CMS SignedData document containing a TSTInfo and supporting certificates (including TSA's Signing certificate and intermediate certificate). <example> timestamp in PKCS#7 format</example></returns>
     public byte[] GetTimeStampToken([In, MarshalAs(UnmanagedType.LPArray)] byte[] digest) {
       //1. Create a request
@@ -75,7 +75,7 @@ namespace Jaldelio.NDigitSign {
       tsqGenerator.SetCertReq(true);
       BigInteger nonce = new BigInteger(64, new SecureRandom());
       //create request
-      TimeStampRequest request = tsqGenerator.Generate(NistObjectIdentifiers.IdSha256.Id, digest, nonce);
+      TimeStampRequest request = tsqGenerator.Generate(digest.Length == 20 ? TspAlgorithms.Sha1 : TspAlgorithms.Sha256, digest, nonce);
       byte[] request_der = request.GetEncoded();
 
       //2. Establish connection to the TSA and send request

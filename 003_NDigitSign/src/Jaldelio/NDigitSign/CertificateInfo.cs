@@ -1,0 +1,10 @@
+using System;
+
+namespace Jaldelio.NDigitSign
+{
+    public class CertificateInfo
+    {
+        public byte[] id;
+        public byte[] rawValue;
+    }
+}
