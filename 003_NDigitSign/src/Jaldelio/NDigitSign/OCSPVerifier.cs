@@ -194,7 +194,7 @@ namespace Jaldelio.NDigitSign
         /// </summary>
         private static void CheckBasicResponseCurrent(SingleResp singleResp)
         {
-            if (Math.Abs(singleResp.ThisUpdate.Ticks - DateTime.Now.Ticks) > ALLOWABLE_VARIANCE)
+            if (System.Math.Abs(singleResp.ThisUpdate.Ticks - DateTime.Now.Ticks) > ALLOWABLE_VARIANCE)
             {
                 throw new Exception(I18N.strings.GetString("OCSPVerifier_ResponseReceivedNotTimely"));
             }

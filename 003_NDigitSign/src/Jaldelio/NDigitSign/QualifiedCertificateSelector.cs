@@ -18,8 +18,8 @@ namespace Jaldelio.NDigitSign
         public CertificateInfo Select(Session session)
         {
             CryptokiCollection c = new CryptokiCollection();
-            c.Add(new ObjectAttribute(AttributeType.Class, ObjectClass.Certificate));
-            c.Add(new ObjectAttribute(AttributeType.CertificateType, CertificateType.X509));
+            c.Add(new ObjectAttribute(CKA.CLASS, CryptokiObject.CKO_CERTIFICATE));
+            c.Add(new ObjectAttribute(CKA.CERTIFICATE_TYPE, Certificate.CKC_X_509));
 
             CryptokiCollection certs = session.Objects.Find(c, 100);
 
