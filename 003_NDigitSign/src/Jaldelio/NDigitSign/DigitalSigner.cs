@@ -14,7 +14,6 @@ namespace Jaldelio.NDigitSign
         public DigitalSigner(string cryptokiLib)
         {
             cryptoki = new Cryptoki(cryptokiLib);
-            cryptoki.Initialize();
         }
 
         public Session Session
@@ -29,12 +28,14 @@ namespace Jaldelio.NDigitSign
 
         public void OpenSession(int sessionState)
         {
+            cryptoki.Initialize();
             session = cryptoki.Slots[0].Token.OpenSession(sessionState);
         }
 
         public void CloseSession()
         {
             session.Close();
+            cryptoki.Finalize();
         }
 
         public void Login(string pin)

@@ -321,7 +321,7 @@ namespace Jaldelio.NDigitSign
                 System.Security.Cryptography.X509Certificates.X509Certificate2 tempData = new System.Security.Cryptography.X509Certificates.X509Certificate2(certificate.rawValue);
                 System.Security.Cryptography.X509Certificates.X509Store store = new System.Security.Cryptography.X509Certificates.X509Store(System.Security.Cryptography.X509Certificates.StoreName.Root,System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser);
                 store.Open(System.Security.Cryptography.X509Certificates.OpenFlags.ReadOnly);
-                foreach (System.Security.Cryptography.X509Certificates.X509Certificate2 mCertificate in store.Certificates.Find(System.Security.Cryptography.X509Certificates.X509FindType.FindBySubjectName, tempData.IssuerName.Name, true))
+                foreach (System.Security.Cryptography.X509Certificates.X509Certificate2 mCertificate in store.Certificates.Find(System.Security.Cryptography.X509Certificates.X509FindType.FindBySubjectDistinguishedName, tempData.IssuerName.Name, false))
                 {
                     derSequence = (Org.BouncyCastle.Asn1.DerSequence)Org.BouncyCastle.Asn1.Asn1Object.FromByteArray(mCertificate.GetRawCertData());
                     certificateVector.Add(new Org.BouncyCastle.Asn1.Asn1Encodable[] { derSequence });
