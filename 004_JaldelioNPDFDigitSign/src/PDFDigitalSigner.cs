@@ -428,7 +428,8 @@ namespace Jaldelio.NPDFDigitSign
                 this.signaturePositionUpperRightY = 80;
             }          
 
-            signatureAppearance.SetVisibleSignature(new iTextSharp0.text.Rectangle(this.signaturePositionLowerLeftX, this.signaturePositionLowerLeftY, this.signaturePositionUpperRightX, this.signaturePositionUpperRightY), signaturePagenumber, null);
+            if (this.signatureVisible)
+                signatureAppearance.SetVisibleSignature(new iTextSharp0.text.Rectangle(this.signaturePositionLowerLeftX, this.signaturePositionLowerLeftY, this.signaturePositionUpperRightX, this.signaturePositionUpperRightY), signaturePagenumber, null);
 
             signatureAppearance.SetCrypto(null, chain, null, null);
             signatureAppearance.Acro6Layers = true;
