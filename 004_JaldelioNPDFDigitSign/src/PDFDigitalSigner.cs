@@ -16,7 +16,7 @@ using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.X509.Store;
 using Org.BouncyCastle.X509;
 using Org.BouncyCastle.Asn1.Cms;
-using IAttributeTable = Org.BouncyCastle.Asn1.Cms.IAttributeTable;
+using IAttributeTable = Org.BouncyCastle.Asn1.Cms.AttributeTable;
 
 
 using System.Runtime.InteropServices;
