@@ -289,17 +289,21 @@ namespace iTextSharp0.text.pdf
 	public class PdfStamper
 	{
 		readonly L.PdfStamper o;
+		readonly PdfReader reader;
+		readonly Stream os;
 
-		PdfStamper(L.PdfStamper o)
+		PdfStamper(L.PdfStamper o, PdfReader reader, Stream os)
 		{
 			this.o = o;
+			this.reader = reader;
+			this.os = os;
 		}
 
 		public static PdfStamper CreateSignature(PdfReader reader, Stream os, char pdfVersion, string tempFile, bool append)
 		{
 			try
 			{
-				return new PdfStamper(L.PdfStamper.CreateSignature(reader.o, os, pdfVersion, tempFile, append));
+				return new PdfStamper(L.PdfStamper.CreateSignature(reader.o, os, pdfVersion, tempFile, append), reader, os);
 			}
 			catch (iTextSharp.text.DocumentException e)
 			{
@@ -309,7 +313,7 @@ namespace iTextSharp0.text.pdf
 
 		public PdfSignatureAppearance SignatureAppearance
 		{
-			get { return new PdfSignatureAppearance(o.SignatureAppearance); }
+			get { return new PdfSignatureAppearance(o.SignatureAppearance, reader, os); }
 		}
 	}
 
@@ -324,10 +328,14 @@ namespace iTextSharp0.text.pdf
 		}
 
 		readonly L.PdfSignatureAppearance o;
+		readonly PdfReader reader;
+		readonly Stream os;
 
-		internal PdfSignatureAppearance(L.PdfSignatureAppearance o)
+		internal PdfSignatureAppearance(L.PdfSignatureAppearance o, PdfReader reader, Stream os)
 		{
 			this.o = o;
+			this.reader = reader;
+			this.os = os;
 		}
 
 		public DateTime SignDate
@@ -416,9 +424,12 @@ namespace iTextSharp0.text.pdf
 			return o.RangeStream;
 		}
 
+		/// <summary>Writes the signed file, then closes the reader and the output stream as iText 5 does.</summary>
 		public void Close(PdfDictionary update)
 		{
 			o.Close(update.D);
+			reader.Close();
+			os.Close();
 		}
 	}
 }

@@ -9,8 +9,9 @@ using System.Windows.Forms;
 using Jaldelio.NCryptoki;
 using Jaldelio.NDigitSign;
 using Jaldelio.NPDFDigitSign;
-using Org.BouncyCastle.Asn1.Pkcs;
+using Org.BouncyCastle.Asn1.Cms;
 using Org.BouncyCastle.Cms;
+using Org.BouncyCastle.Tsp;
 using Xunit;
 using L = LGPL::iTextSharp.text;
 using LP = LGPL::iTextSharp.text.pdf;
@@ -216,7 +217,7 @@ public class NPDFTests : IClassFixture<NPDFFixture>
             SignedDocument doc = Load(Sign(p, Pdf(1)), 1).GetSignature(0);
             Assert.True(doc.Verify());
             SignerInformation si = new CmsSignedData(doc.ToByteArray()).GetSignerInfos().GetSigners().Cast<SignerInformation>().Single();
-            Assert.NotNull(si.UnsignedAttributes[PkcsObjectIdentifiers.IdAASignatureTimeStampToken]);
+            new TimeStampToken(ContentInfo.GetInstance(Org.BouncyCastle.Asn1.Cms.Attribute.GetInstance(si.UnsignedAttributes.ToAsn1EncodableVector()[0]).AttrValues[0]));
         }
     }
 
