@@ -58,7 +58,8 @@ public class NPDFTests : IClassFixture<NPDFFixture>
         return new PDFDigitalSigner(fx.Signer) { SignatureVisible = visible, SignaturePositionLowerLeftX = PDFDigitalSigner.Auto };
     }
 
-    // Signs through SimpleCertificateSelector; in its dialog the person picks the fixture's certificate, or cancels.
+    // Signs through SimpleCertificateSelector; in its dialog the person picks the fixture's certificate, or cancels
+    // (also when it is missing, rather than wait).
     byte[] Sign(PDFDigitalSigner p, byte[] pdf, bool file = false, bool cancel = false)
     {
         string src = Path.GetTempFileName(), dst = src + ".pdf";
@@ -75,9 +76,10 @@ public class NPDFTests : IClassFixture<NPDFFixture>
                 return file ? File.ReadAllBytes(dst) : output.ToArray();
             }, f =>
             {
-                foreach (ListViewItem i in f.Controls.OfType<ListView>().Single().Items)
+                ListView list = f.Controls.OfType<ListView>().Single();
+                foreach (ListViewItem i in list.Items)
                     i.Selected = ((Certificate)i.Tag).ID.SequenceEqual(fx.Id);
-                (cancel ? f.CancelButton : f.AcceptButton).PerformClick();
+                (cancel || list.SelectedItems.Count == 0 ? f.CancelButton : f.AcceptButton).PerformClick();
             });
         }
         finally
