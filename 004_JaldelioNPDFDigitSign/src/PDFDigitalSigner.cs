@@ -16,7 +16,7 @@ using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.X509.Store;
 using Org.BouncyCastle.X509;
 using Org.BouncyCastle.Asn1.Cms;
-using IAttributeTable = Org.BouncyCastle.Asn1.Cms.IAttributeTable;
+using IAttributeTable = Org.BouncyCastle.Asn1.Cms.AttributeTable;
 
 
 using System.Runtime.InteropServices;
@@ -428,7 +428,8 @@ namespace Jaldelio.NPDFDigitSign
                 this.signaturePositionUpperRightY = 80;
             }          
 
-            signatureAppearance.SetVisibleSignature(new iTextSharp0.text.Rectangle(this.signaturePositionLowerLeftX, this.signaturePositionLowerLeftY, this.signaturePositionUpperRightX, this.signaturePositionUpperRightY), signaturePagenumber, null);
+            if (this.signatureVisible)
+                signatureAppearance.SetVisibleSignature(new iTextSharp0.text.Rectangle(this.signaturePositionLowerLeftX, this.signaturePositionLowerLeftY, this.signaturePositionUpperRightX, this.signaturePositionUpperRightY), signaturePagenumber, null);
 
             signatureAppearance.SetCrypto(null, chain, null, null);
             signatureAppearance.Acro6Layers = true;
