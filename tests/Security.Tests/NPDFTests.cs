@@ -24,8 +24,6 @@ public class NPDFFixture : IDisposable
 
     public NPDFFixture()
     {
-        // Mono's HttpWebRequest (in TSAClient) posts to the WinForms context of the thread that waits for it: install none.
-        WindowsFormsSynchronizationContext.AutoInstall = false;
         Signer = LicenceBox.Dismiss(() => new DigitalSigner(SoftToken.Module));
         Signer.OpenSession(Session.CKF_SERIAL_SESSION | Session.CKF_RW_SESSION);
         Signer.Login(SoftToken.Pin);
