@@ -13,7 +13,6 @@ namespace Jaldelio.NCryptoki
     {
         public const int CKF_RW_SESSION = 0x00000002;
         public const int CKF_SERIAL_SESSION = 0x00000004;
-        public const int CKU_SO = 0;
         public const int CKU_USER = 1;
 
         private INCryptokiMngd m_ncryptoki;
