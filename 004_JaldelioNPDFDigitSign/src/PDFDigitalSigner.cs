@@ -466,6 +466,8 @@ namespace Jaldelio.NPDFDigitSign
                 dic.Reason = signatureAppearance.Reason;
             if (signatureAppearance.Location != null)
                 dic.Location = signatureAppearance.Location;
+            if (signatureAppearance.Contact != null)
+                dic.Contact = signatureAppearance.Contact;
             
             signatureAppearance.CryptoDictionary = dic;
                         

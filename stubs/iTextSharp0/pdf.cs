@@ -180,6 +180,11 @@ namespace iTextSharp0.text.pdf
 		{
 			set { S.Location = value; }
 		}
+
+		public string Contact
+		{
+			set { S.Contact = value; }
+		}
 	}
 
 	public class PdfPKCS7
@@ -352,6 +357,7 @@ namespace iTextSharp0.text.pdf
 
 		public string Contact
 		{
+			get { return o.Contact; }
 			set { o.Contact = value; }
 		}
 

@@ -185,6 +185,7 @@ public class NPDFTests : IClassFixture<NPDFFixture>
         Position(pdf, out dic);
         Assert.Equal("Approval", dic.GetAsString(LP.PdfName.Reason).ToUnicodeString());
         Assert.Equal("Lisbon", dic.GetAsString(LP.PdfName.Location).ToUnicodeString());
+        Assert.Equal("ops@example.org", dic.GetAsString(LP.PdfName.Contactinfo).ToUnicodeString());
         string text = Text(pdf);
         Assert.Contains("(Signed by NPDF)Tj", text);
         Assert.Contains(" 11 Tf", text);
