@@ -351,6 +351,7 @@ namespace Jaldelio.NPDFDigitSign
             catch (iTextSharp0.text.DocumentException ex)
             {
                 reader.Close();
+                sourceStream.Seek(0, SeekOrigin.Begin);
 
                 if (ownerPasswordSourceFilename == null || ownerPasswordSourceFilename.Length == 0)
                 {

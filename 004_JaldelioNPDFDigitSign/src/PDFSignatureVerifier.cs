@@ -70,7 +70,7 @@ namespace Jaldelio.NPDFDigitSign
 			
             PdfString sig = (PdfString)v.Get(PdfName.CONTENTS);
 			
-            Byte[] signedbytes = sig.GetBytes();
+            Byte[] signedbytes = sig.GetOriginalBytes();
             
             SignedDocument signature = SignedDocument.FromByteArray(signedbytes);
 			
@@ -115,7 +115,7 @@ namespace Jaldelio.NPDFDigitSign
             }
             
 
-            CmsSignedData signature = new CmsSignedData(sig.GetBytes());
+            CmsSignedData signature = new CmsSignedData(sig.GetOriginalBytes());
             SignedData s = SignedData.GetInstance(signature.ContentInfo.Content);
 
             SignedData signatureToVerify = new SignedData(s.DigestAlgorithms, new ContentInfo(CmsObjectIdentifiers.Data,

@@ -85,6 +85,11 @@ namespace iTextSharp0.text.pdf
 		{
 			return ((L.PdfString)o).GetBytes();
 		}
+
+		public byte[] GetOriginalBytes()
+		{
+			return ((L.PdfString)o).GetOriginalBytes();
+		}
 	}
 
 	public class PdfDate : PdfString

@@ -274,7 +274,7 @@ FN(C_GetMechanismList, (U slot, U *p, U *count))
 FN(C_GetMechanismInfo, (U slot, U type, W_MECHANISM_INFO *w))
 {
 	LOAD;
-	CK_MECHANISM_INFO n;
+	CK_MECHANISM_INFO n = { 0 };
 	CK_RV rv = F->C_GetMechanismInfo(slot, type, w ? &n : NULL);
 	if (rv == CKR_OK) {
 		w->min = n.ulMinKeySize;

@@ -7,12 +7,6 @@ using Xunit;
 // ticks inside the modal loop and hands each open form to the answer.
 public static class LicenceBox
 {
-    // Mono's HttpWebRequest (in TSAClient) posts to the WinForms context of the thread that waits for it: install none.
-    static LicenceBox()
-    {
-        WindowsFormsSynchronizationContext.AutoInstall = false;
-    }
-
     public static T Answer<T>(Func<T> action, Action<Form> answer)
     {
         using (Timer timer = new Timer { Interval = 100 })

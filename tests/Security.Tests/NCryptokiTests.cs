@@ -98,6 +98,7 @@ public class NCryptokiModuleTests
             Assert.Equal(0x40, sha256Rsa.Type);
             Assert.InRange(2048, sha256Rsa.MinKeySize, sha256Rsa.MaxKeySize);
             Assert.Equal(0x800, sha256Rsa.Flags & 0x800); // CKF_SIGN
+            Assert.Equal(0x300, mechanisms.FindMechanism(0x1081).Flags); // CKM_AES_CBC: CKF_ENCRYPT | CKF_DECRYPT
             Assert.Null(mechanisms.FindMechanism(0x7FFFFF00));
         }
         finally

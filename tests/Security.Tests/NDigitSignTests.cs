@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using Jaldelio.NCryptoki;
 using Jaldelio.NDigitSign;
@@ -125,11 +126,27 @@ public class NDigitSignTests : IDisposable
     public void TsaClientGetsATokenFromTheStandIn()
     {
         byte[] digest = DigestUtilities.CalculateDigest("SHA256", Data);
-        TimeStampToken token = new TimeStampToken(new CmsSignedData(
-            new TSAClient(pki.TsaUrl, NDigitSignPki.TsaUser, NDigitSignPki.TsaPassword).GetTimeStampToken(digest)));
+        TSAClient client = new TSAClient(pki.TsaUrl, NDigitSignPki.TsaUser, NDigitSignPki.TsaPassword);
+        TimeStampToken token = new TimeStampToken(new CmsSignedData(client.GetTimeStampToken(digest)));
         Assert.Equal(TspAlgorithms.Sha256, token.TimeStampInfo.MessageImprintAlgOid);
         Assert.Equal(digest, token.TimeStampInfo.GetMessageImprintDigest());
         token.Validate(DotNetUtilities.FromX509Certificate(new X509Certificate2(pki.Pki.In("tsa.crt"))));
+
+        // A program's thread that made a DigitalSigner (so has the licence box's context) asks again and again.
+        Exception error = null;
+        Thread user = new Thread(() =>
+        {
+            try
+            {
+                LicenceBox.Dismiss(() => new DigitalSigner(SoftToken.Module));
+                for (int i = 0; i < 50; i++)
+                    client.GetTimeStampToken(digest);
+            }
+            catch (Exception e) { error = e; }
+        }) { IsBackground = true };
+        user.Start();
+        Assert.True(user.Join(30000), "TSAClient hung");
+        Assert.Null(error);
     }
 
     [Fact]
@@ -203,6 +220,7 @@ public class NDigitSignTests : IDisposable
     public void CancelGivesNull()
     {
         Assert.Null(LicenceBox.Answer(() => new SimpleCertificateSelector().Select(signer.Session), f => Pick(f, o => false)));
+        Assert.Equal(-2147483544, Code(() => LicenceBox.Answer(() => signer.Sign(Data, new SimpleCertificateSelector()), f => Pick(f, o => false))));
     }
 
     [Fact]

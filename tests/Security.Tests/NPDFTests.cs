@@ -229,7 +229,9 @@ public class NPDFTests : IClassFixture<NPDFFixture>
     {
         PDFDigitalSigner p = Signer(false);
         p.OwnerPassword = "owner";
-        Load(Sign(p, Pdf(1, "owner"), true), 1);
+        PDFSignatureVerifier v = Load(Sign(p, Pdf(1, "owner"), true), 1);
+        Assert.Equal("NPDFSigner", v.GetSignatureRaw(0).GetSigner(0).SignerCommonName);
+        Assert.True(v.GetSignature(0).Verify());
     }
 
     [Fact]
@@ -244,6 +246,7 @@ public class NPDFTests : IClassFixture<NPDFFixture>
         byte[] src = Pdf(1);
         src[Latin1.GetString(src).LastIndexOf("startxref") + 10]--;
         Assert.True(Load(Sign(Signer(), src, true), 1).GetSignature(0).Verify());
+        Assert.True(Load(Sign(Signer(), src), 1).GetSignature(0).Verify());
     }
 
     [Fact]

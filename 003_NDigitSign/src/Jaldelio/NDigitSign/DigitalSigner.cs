@@ -52,7 +52,10 @@ namespace Jaldelio.NDigitSign
 
         public SignedDocument Sign(byte[] data, ICertificateSelector selector)
         {
-            return Sign(data, selector.Select(session));
+            CertificateInfo certificate = selector.Select(session);
+            if (certificate == null)
+                throw new DigitalSignatureException(-2147483544);
+            return Sign(data, certificate);
         }
 
         public SignedDocument Sign(byte[] data, CertificateInfo certificate)

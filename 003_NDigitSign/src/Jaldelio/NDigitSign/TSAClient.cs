@@ -120,8 +120,14 @@ namespace Jaldelio.NDigitSign {
       //Assing some useful variables for use in async operations
       _request = request;
       responseEvent.Reset();
-      ///Start connection establishing
-      p_Request.BeginGetRequestStream(new AsyncCallback(requestReadyCallback), p_Request);
+      ///Start connection establishing, with no synchronization context to post its callbacks to
+      SynchronizationContext context = SynchronizationContext.Current;
+      SynchronizationContext.SetSynchronizationContext(null);
+      try {
+        p_Request.BeginGetRequestStream(new AsyncCallback(requestReadyCallback), p_Request);
+      } finally {
+        SynchronizationContext.SetSynchronizationContext(context);
+      }
       //Wait until the TSA's response is completed.
       responseEvent.WaitOne();
       return _response;
