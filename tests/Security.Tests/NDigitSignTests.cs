@@ -5,6 +5,7 @@ using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Jaldelio.NCryptoki;
 using Jaldelio.NDigitSign;
@@ -101,6 +102,7 @@ public class NDigitSignTests : IDisposable
             Assert.Equal(new[] { ca.RawData, pki.Signer.rawValue }.OrderBy(Convert.ToBase64String),
                 doc.Certificates.Select(c => c.GetRawCertData()).OrderBy(Convert.ToBase64String));
             Assert.True(doc.Verify());
+            Assert.True(doc.IsQualified());
         }
         finally
         {
@@ -132,7 +134,12 @@ public class NDigitSignTests : IDisposable
         Assert.Equal(digest, token.TimeStampInfo.GetMessageImprintDigest());
         token.Validate(DotNetUtilities.FromX509Certificate(new X509Certificate2(pki.Pki.In("tsa.crt"))));
 
-        // A program's thread that made a DigitalSigner (so has the licence box's context) asks again and again.
+        Task<byte[]> refused = Task.Run(() => new TSAClient(pki.TsaUrl, NDigitSignPki.TsaUser, "wrong").GetTimeStampToken(digest));
+        Assert.True(((IAsyncResult)refused).AsyncWaitHandle.WaitOne(30000), "TSAClient hung");
+        Assert.IsType<IOException>(refused.Exception.InnerException);
+
+        // A program's thread that made a DigitalSigner (so has the licence box's context) asks again and again,
+        // while this thread asks another client for another digest.
         Exception error = null;
         Thread user = new Thread(() =>
         {
@@ -145,6 +152,10 @@ public class NDigitSignTests : IDisposable
             catch (Exception e) { error = e; }
         }) { IsBackground = true };
         user.Start();
+        byte[] other = DigestUtilities.CalculateDigest("SHA256", digest);
+        TSAClient second = new TSAClient(pki.TsaUrl, NDigitSignPki.TsaUser, NDigitSignPki.TsaPassword);
+        for (int i = 0; i < 50; i++)
+            Assert.Equal(other, new TimeStampToken(new CmsSignedData(second.GetTimeStampToken(other))).TimeStampInfo.GetMessageImprintDigest());
         Assert.True(user.Join(30000), "TSAClient hung");
         Assert.Null(error);
     }
@@ -242,6 +253,16 @@ public class NDigitSignTests : IDisposable
         Assert.Equal(RevocationStatus.Revoked, OCSPVerifier.CheckRevocationStatus(new X509Certificate2(pki.Revoked)));
         Exception e = Assert.Throws<Exception>(() => OCSPVerifier.CheckRevocationStatus(new X509Certificate2(pki.Plain.rawValue)));
         Assert.Equal("No OCSP URI found in the certificate.", e.Message);
+        pki.Pki.StartOcsp("tsa");
+        try
+        {
+            e = Assert.Throws<Exception>(() => OCSPVerifier.CheckRevocationStatus(new X509Certificate2(pki.Signer.rawValue)));
+            Assert.Equal("The OCSP response does not apply to the certificate.", e.Message);
+        }
+        finally
+        {
+            pki.Pki.StartOcsp();
+        }
     }
 
     [Fact]

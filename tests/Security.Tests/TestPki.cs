@@ -45,11 +45,13 @@ public sealed class TestPki : IDisposable
         return File.ReadAllBytes(In(name + ".der"));
     }
 
-    // Starts the OCSP responder over the certificates issued so far.
-    public void StartOcsp()
+    // (Re)starts the OCSP responder over the certificates issued so far, signing with the named key.
+    public void StartOcsp(string signer = "ca")
     {
+        Stop(ocsp);
+        File.Delete(In("ocsp.log"));
         File.WriteAllText(In("index.txt"), index.ToString());
-        ocsp = Start("sh", "-c \"openssl ocsp -index index.txt -port " + OcspPort + " -CA ca.crt -rsigner ca.crt -rkey ca.key >ocsp.log 2>&1 & cat >/dev/null; kill $!; wait\"");
+        ocsp = Start("sh", "-c \"openssl ocsp -index index.txt -port " + OcspPort + " -CA ca.crt -rsigner " + signer + ".crt -rkey " + signer + ".key >ocsp.log 2>&1 & cat >/dev/null; kill $!; wait\"");
         for (int i = 0; i < 100; i++, Thread.Sleep(100))
             if (File.Exists(In("ocsp.log")) && File.ReadAllText(In("ocsp.log")).Contains("waiting")) return;
         throw new TimeoutException("openssl ocsp did not start");
@@ -65,13 +67,16 @@ public sealed class TestPki : IDisposable
 
     public void Dispose()
     {
-        foreach (Process p in new[] { ocsp, tsa })
-        {
-            if (p == null) continue;
-            p.StandardInput.Close();
-            if (!p.WaitForExit(5000)) p.Kill();
-        }
+        Stop(ocsp);
+        Stop(tsa);
         Directory.Delete(Dir, true);
+    }
+
+    private static void Stop(Process p)
+    {
+        if (p == null) return;
+        p.StandardInput.Close();
+        if (!p.WaitForExit(5000)) p.Kill();
     }
 
     private static int FreePort()

@@ -326,7 +326,7 @@ namespace Jaldelio.NDigitSign
                     derSequence = (Org.BouncyCastle.Asn1.DerSequence)Org.BouncyCastle.Asn1.Asn1Object.FromByteArray(mCertificate.GetRawCertData());
                     certificateVector.Add(new Org.BouncyCastle.Asn1.Asn1Encodable[] { derSequence });
                 }
-
+                store.Close();
             }
 
             Org.BouncyCastle.Asn1.DerSet digestAlgorithms = new Org.BouncyCastle.Asn1.DerSet(digestAlgorithmsVector);

@@ -22,7 +22,7 @@ namespace Jaldelio.NDigitSign
     public partial class OCSPVerifier
     {
         public static readonly int BufferSize = 32768;
-        private static readonly int ALLOWABLE_VARIANCE = 36000000;
+        private static readonly long ALLOWABLE_VARIANCE = 36000000 * TimeSpan.TicksPerMillisecond;
 
         public static RevocationStatus CheckRevocationStatus(System.Security.Cryptography.X509Certificates.X509Certificate2 cert)
         {
@@ -111,6 +111,7 @@ namespace Jaldelio.NDigitSign
             if (response.Status == OCSPRespGenerator.Successful)
             {
                 BasicOcspResp basicResponse = (BasicOcspResp)response.GetResponseObject();
+                VerifyBasicResponse(basicResponse, c);
 
                 // NB. only interested in one status, since should only check the status of one cert per request
                 // if there are more certs, then should have sent more requests
@@ -118,6 +119,8 @@ namespace Jaldelio.NDigitSign
                 {
                     SingleResp resp = basicResponse.Responses[0];
                     VerifyResponseAppliesToCert(c, resp.GetCertID());
+                    VerifyBasicResponseCurrent(resp);
+                    CheckBasicResponseCurrent(resp);
                     object o = resp.GetCertStatus();
                     if (o == CertificateStatus.Good)
                     {
@@ -146,20 +149,22 @@ namespace Jaldelio.NDigitSign
         /// </summary>
         private static void VerifyBasicResponse(BasicOcspResp basicResponse, X509Certificate certToCheck)
         {
-            VerifySignature(basicResponse, certToCheck.GetPublicKey());
-            VerifyResponseAppliesToCert(certToCheck, basicResponse.GetCerts()[0]);
+            X509Certificate respondingCert = basicResponse.GetCerts()[0];
+            VerifySignature(basicResponse, respondingCert.GetPublicKey());
+            VerifyResponseAppliesToCert(certToCheck, respondingCert);
         }
 
         /// <summary>
-        /// Verify that the first cert applies to the second cert
+        /// Verify that the second cert, the responder's, issued the first cert
         /// </summary>
         private static void VerifyResponseAppliesToCert(X509Certificate certToCheck, X509Certificate respondingCert)
         {
-            if (!certToCheck.IssuerDN.Equivalent(respondingCert.IssuerDN) || !(certToCheck.SerialNumber.Equals(respondingCert.SerialNumber)))
+            if (!certToCheck.IssuerDN.Equivalent(respondingCert.SubjectDN))
             {
-                // we have a problem - the response applies to the wrong cert!
+                // we have a problem - the response comes from another authority!
                 throw new Exception(I18N.strings.GetString("OCSPVerifier_ResponseDoesNotApplyToCert"));
             }
+            certToCheck.Verify(respondingCert.GetPublicKey());
         }
 
         /// <summary>
@@ -181,7 +186,7 @@ namespace Jaldelio.NDigitSign
             if (singleResp.NextUpdate != null)
             {
                 DateTime nextUpd = singleResp.NextUpdate.Value;
-                if (singleResp.NextUpdate.Value.Ticks <= DateTime.Now.Ticks)
+                if (singleResp.NextUpdate.Value.Ticks <= DateTime.UtcNow.Ticks)
                 {
                     throw new Exception(I18N.strings.GetString("OCSPVerifier_ResponseOutOfDate"));
                 }
@@ -194,7 +199,7 @@ namespace Jaldelio.NDigitSign
         /// </summary>
         private static void CheckBasicResponseCurrent(SingleResp singleResp)
         {
-            if (System.Math.Abs(singleResp.ThisUpdate.Ticks - DateTime.Now.Ticks) > ALLOWABLE_VARIANCE)
+            if (System.Math.Abs(singleResp.ThisUpdate.Ticks - DateTime.UtcNow.Ticks) > ALLOWABLE_VARIANCE)
             {
                 throw new Exception(I18N.strings.GetString("OCSPVerifier_ResponseReceivedNotTimely"));
             }

@@ -235,9 +235,9 @@ namespace Jaldelio.NDigitSign
 
         public bool IsQualified()
         {
-            foreach (System.Security.Cryptography.X509Certificates.X509Certificate cert in Certificates)
+            foreach (SignerData signer in Signers)
             {
-                if (!QualifiedCertificateSelector.IsQualified(cert))
+                if (!QualifiedCertificateSelector.IsQualified(signer.SignerCertificate))
                     return false;
             }
 

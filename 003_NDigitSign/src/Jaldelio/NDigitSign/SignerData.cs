@@ -35,6 +35,9 @@ namespace Jaldelio.NDigitSign
         {
             get
             {
+                if (signerInfo.SignedAttributes == null)
+                    return false;
+
                 foreach (Object oa in signerInfo.ToSignerInfo().AuthenticatedAttributes)
                 {
                     Asn1Encodable attribute = Asn1Sequence.GetInstance((Asn1Encodable)oa)[0];

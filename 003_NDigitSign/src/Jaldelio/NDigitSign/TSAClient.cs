@@ -29,7 +29,7 @@ namespace Jaldelio.NDigitSign {
     protected string tsaURL;
     protected string tsaUsername;
     protected string tsaPassword;
-    private static ManualResetEvent responseEvent = new ManualResetEvent(false);
+    private ManualResetEvent responseEvent = new ManualResetEvent(false);
     private static WebProxy s_Proxy;
 
     /// <summary>
@@ -102,6 +102,7 @@ namespace Jaldelio.NDigitSign {
 
     private byte[] _request = null;
     private byte[] _response = null;
+    private Exception _error = null;
     private byte[] getResponseStream(byte[] request) {
       //Create HTTP connection
       HttpWebRequest p_Request = (HttpWebRequest)WebRequest.Create(tsaURL);
@@ -119,6 +120,7 @@ namespace Jaldelio.NDigitSign {
       }
       //Assing some useful variables for use in async operations
       _request = request;
+      _error = null;
       responseEvent.Reset();
       ///Start connection establishing, with no synchronization context to post its callbacks to
       SynchronizationContext context = SynchronizationContext.Current;
@@ -130,64 +132,80 @@ namespace Jaldelio.NDigitSign {
       }
       //Wait until the TSA's response is completed.
       responseEvent.WaitOne();
+      if(_error != null) {
+        throw new IOException(_error.Message, _error);
+      }
       return _response;
     }
 
     //Createa and open the connection to tsa and write the request bytestream
     private void requestReadyCallback(IAsyncResult result) {
       HttpWebRequest p_Request = (HttpWebRequest)result.AsyncState;
+      try {
 
-      //End the operation
-      Stream requestStream = p_Request.EndGetRequestStream(result);
+        //End the operation
+        Stream requestStream = p_Request.EndGetRequestStream(result);
 
-      //Write data
-      requestStream.Write(_request, 0, _request.Length);
+        //Write data
+        requestStream.Write(_request, 0, _request.Length);
 
-      //Close the Stream Object
-      requestStream.Close();
+        //Close the Stream Object
+        requestStream.Close();
 
-      //Start asynchronous operation of getting TSA response.
-      p_Request.BeginGetResponse(new AsyncCallback(responseReadyCallback), p_Request);
+        //Start asynchronous operation of getting TSA response.
+        p_Request.BeginGetResponse(new AsyncCallback(responseReadyCallback), p_Request);
+      } catch(Exception e) {
+        _error = e;
+        responseEvent.Set();
+      }
     }
 
     //Read response from tsa
     private void responseReadyCallback(IAsyncResult result) {
       //Get the TsaRequest object from result's AsynchState propert
       HttpWebRequest p_Request = (HttpWebRequest)result.AsyncState;
+      HttpWebResponse p_Response = null;
+      try {
 
-      //End the operation
-      HttpWebResponse p_Response = (HttpWebResponse)p_Request.EndGetResponse(result);
-      if(p_Response.StatusCode != HttpStatusCode.OK) {
-        throw new IOException("TSA returned HTTP Status: " + (int)p_Response.StatusCode);
+        //End the operation
+        p_Response = (HttpWebResponse)p_Request.EndGetResponse(result);
+        if(p_Response.StatusCode != HttpStatusCode.OK) {
+          throw new IOException("TSA returned HTTP Status: " + (int)p_Response.StatusCode);
+        }
+
+        //Read the response
+        Stream responseStream = p_Response.GetResponseStream();
+        MemoryStream memroyStream = new MemoryStream();
+        byte[] buffer = new byte[1024];
+        int read = 0;
+        while((read = responseStream.Read(buffer, 0, buffer.Length)) > 0) {
+          memroyStream.Write(buffer, 0, read);
+        }
+
+        //Close responseStream
+        responseStream.Close();
+        //Close p_Response
+        p_Response.Close();
+
+
+        //Base64 decoding
+        byte[] rawstream = memroyStream.ToArray();
+        string headerContentTransferEncoding = p_Response.Headers["Content-Transfer-Encoding"];
+        if(headerContentTransferEncoding != null && headerContentTransferEncoding.ToLower().Equals("base64")) {
+          rawstream = Convert.FromBase64String(Encoding.UTF8.GetString(rawstream, 0, rawstream.Length));
+        }
+        //Set the TsaResponse part of the TSARequest
+
+        _response = rawstream;
+
+        //Close the Response object
+        p_Response.Close();
+      } catch(Exception e) {
+        if(p_Response != null) {
+          p_Response.Close();
+        }
+        _error = e;
       }
-
-      //Read the response
-      Stream responseStream = p_Response.GetResponseStream();
-      MemoryStream memroyStream = new MemoryStream();
-      byte[] buffer = new byte[1024];
-      int read = 0;
-      while((read = responseStream.Read(buffer, 0, buffer.Length)) > 0) {
-        memroyStream.Write(buffer, 0, read);
-      }
-
-      //Close responseStream
-      responseStream.Close();
-      //Close p_Response
-      p_Response.Close();
-
-
-      //Base64 decoding
-      byte[] rawstream = memroyStream.ToArray();
-      string headerContentTransferEncoding = p_Response.Headers["Content-Transfer-Encoding"];
-      if(headerContentTransferEncoding != null && headerContentTransferEncoding.ToLower().Equals("base64")) {
-        rawstream = Convert.FromBase64String(Encoding.UTF8.GetString(rawstream, 0, rawstream.Length));
-      }
-      //Set the TsaResponse part of the TSARequest
-
-      _response = rawstream;
-
-      //Close the Response object
-      p_Response.Close();
 
       responseEvent.Set();
     }
