@@ -34,6 +34,7 @@ public class JaldelioAsn1Tests
 
         ASN1Sequence indefinite = new ASN1Sequence(Bytes(0x30, 0x80, 0x02, 0x01, 0x05, 0x00, 0x00), 0, 7);
         Assert.Equal(Bytes(0x30, 0x03, 0x02, 0x01, 0x05), indefinite.toByteArray());
+        Assert.Equal(Bytes(0x04, 0x03, 0x00, 0x01, 0x02), new ASN1Object(Bytes(0x04, 0x80, 0x00, 0x01, 0x02, 0x00, 0x00)).toByteArray());
     }
 
     [Fact]
@@ -87,6 +88,9 @@ public class JaldelioAsn1Tests
         Assert.True(ASN1OptionalField.isOptionaField(1, der, 0));
         Assert.False(ASN1OptionalField.isOptionaField(0, der, 0));
         Assert.Equal(5, new ASN1Integer(new ASN1OptionalField(new ASN1Object(der)).getObject()).intValue());
+        Assert.Equal(der, new ASN1OptionalField(new ASN1Object(der)).toByteArray());
+        byte[] a3 = Bytes(0xA3, 0x02, 0x05, 0x00);
+        Assert.Equal(a3, new ASN1OptSequence(new ASN1Object(a3)).toByteArray());
 
         ASN1OptSequence opt = new ASN1OptSequence(2);
         opt.addElement(new ASN1Null());
@@ -95,6 +99,7 @@ public class JaldelioAsn1Tests
         ASN1BitString bits = new ASN1BitString(0, Bytes(0x05), true);
         Assert.Equal(Bytes(0x03, 0x06, 0x00, 0x30, 0x03, 0x02, 0x01, 0x05), bits.toByteArray());
         Assert.Equal(Bytes(0x01, 0x01, 0x01), new ASN1bool(true).toByteArray());
+        Assert.True(new ASN1bool(Bytes(0x01, 0x01, 0xFF), 0, 3).getboolValue());
         Assert.Equal(Bytes(0x05, 0x00), new ASN1Null().toByteArray());
     }
 
@@ -114,7 +119,7 @@ public class JaldelioAsn1Tests
         Assert.Equal(Bytes(0x02, 0x01, 0x00), new ASN1Integer(0).toByteArray());
         Assert.Equal(Bytes(0x02, 0x01, 0x80), new ASN1Integer(-128).toByteArray());
         Assert.Equal(Bytes(0x02, 0x02, 0x00, 0x80), new ASN1Integer(128).toByteArray());
-        Assert.Equal(128, new ASN1Integer(new ASN1Integer(-128).toByteArray(), 0, 3).intValue());
+        Assert.Equal(-128, new ASN1Integer(new ASN1Integer(-128).toByteArray(), 0, 3).intValue());
     }
 
     [Fact]
@@ -145,10 +150,13 @@ public class JaldelioUtilTests
         Assert.Equal(6, props.Count);
         Assert.Null(props.GetProperty("missing"));
         Assert.Equal("dflt", props.GetProperty("missing", "dflt"));
-        Assert.Throws<ArgumentException>(() => props.Load("k=again"));
+        props.Load("k=again");
+        Assert.Equal("again", props.GetProperty("k"));
+        Assert.Equal("Bob", new NProperties(props).GetProperty("name"));
         props.SetProperty("k", "w");
         props.SetProperty("a:b", "c");
         props.SetProperty("esc key", "plain");
+        props.SetProperty("path", "C:\\dir\nnext \u00e9");
 
         MemoryStream stored = new MemoryStream();
         props.Store(stored, "header");
@@ -160,11 +168,13 @@ public class JaldelioUtilTests
         Assert.Equal("w", back.GetProperty("k"));
         Assert.Equal("c", back.GetProperty("a:b"));
         Assert.Equal("Bob", back.GetProperty("name"));
+        Assert.Equal("C:\\dir\nnext \u00e9", back.GetProperty("path"));
 
         NProperties lines = new NProperties();
-        lines.Build(new MemoryStream(Encoding.ASCII.GetBytes("# first\n\nsecond\\tx\n")));
+        lines.Build(new MemoryStream(Encoding.ASCII.GetBytes("# first\n\nsecond\\tx\nends\\\n")));
         Assert.Equal("# first", lines.GetProperty("0"));
         Assert.Equal("second\tx", lines.GetProperty("1"));
+        Assert.Equal("ends\\", lines.GetProperty("2"));
     }
 
     [Fact]
@@ -230,6 +240,7 @@ public class JaldelioRfc2289Tests
         Assert.Equal(hex, BitConverter.ToString(otp).Replace("-", ""));
         Assert.Equal(words + " ", HRFEncoder.encode(otp));
         Assert.Equal(otp, new HRFEncoder(words.ToLower()).decode());
+        Assert.Equal(otp, new HRFEncoder(HRFEncoder.encode(otp)).decode());
     }
 
     [Fact]

@@ -31,8 +31,8 @@ namespace Jaldelio.ASN1
         }
 
         /// <summary>
-        /// Needs at least two content bytes, since it indexes the first two; the encapsulation test
-        /// compares the second byte with the SEQUENCE tag 0x30.
+        /// Needs at least the unused-bit byte; the encapsulation test compares the second byte, when
+        /// there is one, with the SEQUENCE tag 0x30.
         /// </summary>
         public ASN1BitString(BinaryReader ins) : base(ins)
         {
@@ -42,7 +42,7 @@ namespace Jaldelio.ASN1
                 throw new ASN1ObjectNotFoundException(string.Concat(objArray1));
             }
             this.unusedBits = this.getValue()[0];
-            if (this.getValue()[1] == ASN1Sequence.TAG)
+            if (this.getLength() > 1 && this.getValue()[1] == ASN1Sequence.TAG)
             {
                 this.encapsulated = true;
             }

@@ -77,23 +77,23 @@ namespace Jaldelio.ASN1
         }
 
         /// <summary>
-        /// Builds the number from 1 and the raw content bytes; intValue and longValue narrow this
-        /// same number.
+        /// Builds the number from the two's-complement content bytes; intValue and longValue narrow
+        /// this same number.
         /// </summary>
         public BigInteger bigIntValue()
         {
-            return new BigInteger(1, this.getValue());
+            return new BigInteger(this.getValue());
         }
 
         public int intValue()
         {
-            BigInteger num = new BigInteger(1, this.getValue());
+            BigInteger num = new BigInteger(this.getValue());
             return num.intValue();
         }
 
         public long longValue()
         {
-            BigInteger num = new BigInteger(1, this.getValue());
+            BigInteger num = new BigInteger(this.getValue());
             return num.longValue();
         }
 

@@ -117,6 +117,7 @@ namespace Jaldelio.ASN1
                             }
                             wr.Write(cur);
                             wr.Write(lookAhead);
+                            cur = ins.ReadByte();
                             continue;
                         }
                         wr.Write(cur);

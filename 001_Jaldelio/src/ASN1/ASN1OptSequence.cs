@@ -9,7 +9,7 @@ namespace Jaldelio.ASN1
 
     public class ASN1OptSequence : Sequence
     {
-        public ASN1OptSequence(ASN1Object obj) : base(TAG, obj.getValue())
+        public ASN1OptSequence(ASN1Object obj) : base(obj.getTag(), obj.getValue())
         {
             if ((obj.getTag() & 240) != TAG)
             {

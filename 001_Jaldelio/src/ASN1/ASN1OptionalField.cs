@@ -23,7 +23,8 @@ namespace Jaldelio.ASN1
 
         public ASN1OptionalField(ASN1Object obj) : base(obj)
         {
-            // tagClass stays 0 here, so getTag reports 160 whatever tag obj had.
+            // tagClass is taken from obj's tag, so getTag reports the tag obj had.
+            this.tagClass = (byte) (obj.getTag() & 0x1f);
             this.innerObject = new ASN1Object(obj.getValue(), 0, obj.getLength());
         }
 

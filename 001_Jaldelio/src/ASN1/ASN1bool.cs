@@ -48,12 +48,12 @@ namespace Jaldelio.ASN1
         }
 
         /// <summary>
-        /// True only when the first byte is exactly 1, so 0xFF or any other nonzero byte reads as
-        /// false; empty content makes the index throw.
+        /// True when the first byte is nonzero, so 1 and 0xFF both read as true; empty content
+        /// makes the index throw.
         /// </summary>
         public bool getboolValue()
         {
-            return (this.getValue()[0] == 1);
+            return (this.getValue()[0] != 0);
         }
 
         public static byte TAG = 1;

@@ -47,9 +47,9 @@ namespace Jaldelio.RFC2289 {
 		/// </summary>
 		/// <param name="str"></param>
 		public HRFEncoder( string str ) {
-			// Splits on single spaces only, so decode later reads these entries six at a time
-			// exactly as they stand.
-			w = str.Split( ' ' );
+			// Splits on spaces and drops empty entries, such as the one after encode's trailing
+			// space, so decode later reads the words six at a time.
+			w = str.Split( new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries );
 		}
 
 		/// <summary>

@@ -2,8 +2,8 @@
  * Keeps string properties in a Hashtable and moves them to and from a line-based text format. Load
  * reads key-value lines, skipping blank and comment lines. It joins lines that end in an odd
  * number of backslashes and passes key and value through loadConvert to undo escapes. Store writes
- * a header and a timestamp as comment lines, then one key=value line per entry, with the key
- * escaped by saveConvert. Build is a separate reader that stores each nonempty line under its
+ * a header and a timestamp as comment lines, then one key=value line per entry, with key and
+ * value escaped by saveConvert. Build is a separate reader that stores each nonempty line under its
  * running number.
  */
 using System;
@@ -202,9 +202,8 @@ namespace Jaldelio.Util {
 
 				key = loadConvert( key );				
 				value = loadConvert( value );
-				// Add throws on a key that is already present, so a key repeated in the input ends
-				// the load with an exception; SetProperty is the path that overwrites.
-				this.Add( key , value );
+				// A key already present is overwritten, so the last line for a key wins.
+				this[ key ] = value;
 			}
 		}
 
@@ -236,7 +235,7 @@ namespace Jaldelio.Util {
 					key = loadConvert( key );				
 					value = loadConvert( value );
 			
-					this.Add( key , value );
+					this[ key ] = value;
 				}
 
 			}
@@ -290,7 +289,7 @@ namespace Jaldelio.Util {
 			{
 				aChar = theString[ x++ ];
 				
-				if( aChar == '\\' )
+				if( aChar == '\\' && x < len )
 				{
 					aChar = theString[ x++ ];
 					
@@ -436,9 +435,8 @@ namespace Jaldelio.Util {
 		/// </summary>
 		public void Store( Stream outs, string header )
 		{
-			// StreamWriter with a guaranteed default encoding
-			// It can be specified when initializing
-			StreamWriter bufferedWriter = new StreamWriter( outs, System.Text.Encoding.Default );
+			// StreamWriter in UTF-8, the encoding Load reads by default
+			StreamWriter bufferedWriter = new StreamWriter( outs, new UTF8Encoding( false ) );
 
 			// If a header is given, inserts it as a comment line
 			if( header != null )
@@ -454,13 +452,12 @@ namespace Jaldelio.Util {
 			// Inserts the information of hash table entries in a specified format.
 			foreach( string key in this.Keys )
 			{
-				// Keys are escaped with spaces included, but values are written as stored, without
-				// saveConvert. Entries come out in Hashtable enumeration order, which is not
+				// Keys are escaped with spaces included, values without them. Entries come out in Hashtable enumeration order, which is not
 				// insertion order, and a non-string key makes the foreach cast throw.
 				string val = (string)this[ key ];
 				string convertedKey = saveConvert( key, true );
 				
-				writeln( bufferedWriter, convertedKey + "=" + val );
+				writeln( bufferedWriter, convertedKey + "=" + saveConvert( val, false ) );
 			}
 
 			// Flushes but does not close the writer, so the stream stays open and remains the
@@ -475,9 +472,10 @@ namespace Jaldelio.Util {
 		/// Returns string value which is mapped from inputted key in a hash table
 		/// </summary>
 		public string GetProperty(string key) {
-			// The Hashtable indexer yields null for a missing key; a stored non-string value makes
-			// the cast throw.
-			return (string)this[ key ];
+			// A key missing here is looked up in the defaults, if any; a stored non-string value
+			// makes the cast throw.
+			string val = (string)this[ key ];
+			return ( val == null && defaults != null ) ? defaults.GetProperty( key ) : val;
 		}
 
 		/// <summary>
