@@ -224,7 +224,7 @@ namespace Jaldelio.NCryptoki
             long nErr = m_ncryptoki.C_CopyObject(m_nSlot, m_nObject, attList, out pNewObject);
             if (nErr != CryptokiException.CKR_OK)
                 throw new CryptokiException(nErr);
-            return new CryptokiObject(m_nSlot, pNewObject, m_ncryptoki);
+            return CreateObject(m_nSlot, pNewObject, m_ncryptoki);
         }
         #endregion
 

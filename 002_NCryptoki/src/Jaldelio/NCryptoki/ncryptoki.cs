@@ -590,12 +590,15 @@ namespace Jaldelio.NCryptoki
 
 			get
 			{
-				// Lazy creation: the instance and the queue are created together, and that pairing
-				// is what WriteToLog depends on.
-				if (_instance == null)
+				// Lazy creation: the instance and the queue are created together, under a lock so
+				// that two first callers share them, and that pairing is what WriteToLog depends on.
+				lock (typeof(LogWriter))
 				{
-					_instance = new LogWriter();
-					_logQueue = new Queue<Log>();
+					if (_instance == null)
+					{
+						_instance = new LogWriter();
+						_logQueue = new Queue<Log>();
+					}
 				}
 				return _instance;
 			}
