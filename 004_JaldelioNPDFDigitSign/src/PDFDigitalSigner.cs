@@ -319,10 +319,20 @@ namespace Jaldelio.NPDFDigitSign
                     reader = new iTextSharp0.text.pdf.PdfReader(sourceFilename, System.Text.Encoding.ASCII.GetBytes(ownerPasswordSourceFilename));
                 }
 
-                stamper = iTextSharp0.text.pdf.PdfStamper.CreateSignature(reader, new FileStream(destinationFilename, FileMode.Create, FileAccess.Write), '\0', null, false);
+                stamper = iTextSharp0.text.pdf.PdfStamper.CreateSignature(reader, fs = new FileStream(destinationFilename, FileMode.Create, FileAccess.Write), '\0', null, false);
             }
 
-			SignPDFFile(reader, stamper, selector);
+            try
+            {
+                SignPDFFile(reader, stamper, selector);
+            }
+            catch (Exception)
+            {
+                fs.Close();
+                File.Delete(destinationFilename);
+                reader.Close();
+                throw;
+            }
 		}
 
         /// <summary>
@@ -416,6 +426,8 @@ namespace Jaldelio.NPDFDigitSign
                 signaturePagenumber = reader.NumberOfPages;
             }           
 
+            int lowerLeftX = this.signaturePositionLowerLeftX, lowerLeftY = this.signaturePositionLowerLeftY;
+            int upperRightX = this.signaturePositionUpperRightX, upperRightY = this.signaturePositionUpperRightY;
             if (this.signaturePositionLowerLeftX == PDFDigitalSigner.Auto ||
                 this.signaturePositionLowerLeftY == PDFDigitalSigner.Auto ||
                 this.signaturePositionUpperRightX == PDFDigitalSigner.Auto ||
@@ -423,14 +435,14 @@ namespace Jaldelio.NPDFDigitSign
             {
                 iTextSharp0.text.Rectangle pagesize = reader.GetPageSize(signaturePagenumber);
 
-                this.signaturePositionLowerLeftX = (int)(pagesize.Width / 2);
-                this.signaturePositionLowerLeftY = 30;
-                this.signaturePositionUpperRightX = (int)(pagesize.Width - 30);
-                this.signaturePositionUpperRightY = 80;
+                lowerLeftX = (int)(pagesize.Width / 2);
+                lowerLeftY = 30;
+                upperRightX = (int)(pagesize.Width - 30);
+                upperRightY = 80;
             }          
 
             if (this.signatureVisible)
-                signatureAppearance.SetVisibleSignature(new iTextSharp0.text.Rectangle(this.signaturePositionLowerLeftX, this.signaturePositionLowerLeftY, this.signaturePositionUpperRightX, this.signaturePositionUpperRightY), signaturePagenumber, null);
+                signatureAppearance.SetVisibleSignature(new iTextSharp0.text.Rectangle(lowerLeftX, lowerLeftY, upperRightX, upperRightY), signaturePagenumber, null);
 
             signatureAppearance.SetCrypto(null, chain, null, null);
             signatureAppearance.Acro6Layers = true;

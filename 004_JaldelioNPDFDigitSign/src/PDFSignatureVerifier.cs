@@ -127,9 +127,9 @@ namespace Jaldelio.NPDFDigitSign
             {
                 return SignedDocument.FromByteArray(ci2.GetEncoded());    
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                return null;    
+                throw;
             }
             
             

@@ -238,6 +238,12 @@ public class NPDFTests : IClassFixture<NPDFFixture>
     public void NoCertificatePickedThrows()
     {
         Assert.Throws<DigitalSignatureException>(() => Sign(Signer(), Pdf(1), false, true));
+        string src = Path.GetTempFileName(), dst = src + ".pdf";
+        File.WriteAllBytes(src, Pdf(1));
+        Assert.Throws<DigitalSignatureException>(() => LicenceBox.Answer(() => { Signer().SignPDFFile(src, new SimpleCertificateSelector(), dst); return 0; },
+            f => f.CancelButton.PerformClick()));
+        File.Delete(src);
+        Assert.False(File.Exists(dst));
     }
 
     [Fact]
