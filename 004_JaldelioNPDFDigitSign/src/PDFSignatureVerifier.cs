@@ -123,14 +123,7 @@ namespace Jaldelio.NPDFDigitSign
             
             ContentInfo ci2 = new ContentInfo(CmsObjectIdentifiers.SignedData, signatureToVerify);
 
-            try
-            {
-                return SignedDocument.FromByteArray(ci2.GetEncoded());    
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            return SignedDocument.FromByteArray(ci2.GetEncoded());
             
             
         }
