@@ -7,8 +7,8 @@ using System.Security.Cryptography.X509Certificates;
 
 using Jaldelio.NDigitSign;
 
-using iTextSharp0.text;
-using iTextSharp0.text.pdf;
+using iTextSharp.text;
+using iTextSharp.text.pdf;
 using System.Collections.Generic;
 
 using Org.BouncyCastle.Cms;
@@ -282,25 +282,25 @@ namespace Jaldelio.NPDFDigitSign
         /// <param name="destinationFilename">The destination filename.</param>
 		public void SignPDFFile(string sourceFilename, ICertificateSelector selector, string destinationFilename)
 		{
-            iTextSharp0.text.pdf.PdfReader reader;
+            PdfReader reader;
 
             if (ownerPasswordSourceFilename == null || ownerPasswordSourceFilename.Length == 0)
             {
-                reader = new iTextSharp0.text.pdf.PdfReader(sourceFilename);
+                reader = new PdfReader(sourceFilename);
             }
             else
             {
-                reader = new iTextSharp0.text.pdf.PdfReader(sourceFilename, System.Text.Encoding.ASCII.GetBytes(ownerPasswordSourceFilename));
+                reader = new PdfReader(sourceFilename, System.Text.Encoding.ASCII.GetBytes(ownerPasswordSourceFilename));
             }
 
             // create the stamper
-            iTextSharp0.text.pdf.PdfStamper stamper;
+            PdfStamper stamper;
             FileStream fs = null;
             try
             {
-                stamper = iTextSharp0.text.pdf.PdfStamper.CreateSignature(reader, fs = new FileStream(destinationFilename, FileMode.Create, FileAccess.Write), '\0', null, true);
+                stamper = PdfStamper.CreateSignature(reader, fs = new FileStream(destinationFilename, FileMode.Create, FileAccess.Write), '\0', null, true);
             }
-            catch (iTextSharp0.text.DocumentException ex)
+            catch (DocumentException ex)
             {
                 if (fs != null)
                 {
@@ -312,14 +312,14 @@ namespace Jaldelio.NPDFDigitSign
 
                 if (ownerPasswordSourceFilename == null || ownerPasswordSourceFilename.Length == 0)
                 {
-                    reader = new iTextSharp0.text.pdf.PdfReader(sourceFilename);
+                    reader = new PdfReader(sourceFilename);
                 }
                 else
                 {
-                    reader = new iTextSharp0.text.pdf.PdfReader(sourceFilename, System.Text.Encoding.ASCII.GetBytes(ownerPasswordSourceFilename));
+                    reader = new PdfReader(sourceFilename, System.Text.Encoding.ASCII.GetBytes(ownerPasswordSourceFilename));
                 }
 
-                stamper = iTextSharp0.text.pdf.PdfStamper.CreateSignature(reader, fs = new FileStream(destinationFilename, FileMode.Create, FileAccess.Write), '\0', null, false);
+                stamper = PdfStamper.CreateSignature(reader, fs = new FileStream(destinationFilename, FileMode.Create, FileAccess.Write), '\0', null, false);
             }
 
             try
@@ -340,39 +340,39 @@ namespace Jaldelio.NPDFDigitSign
         /// </summary>
         public void SignPDFFile(Stream sourceStream, ICertificateSelector selector, Stream destinationStream)
         {
-            iTextSharp0.text.pdf.PdfReader reader;
+            PdfReader reader;
 
             if (ownerPasswordSourceFilename == null || ownerPasswordSourceFilename.Length == 0)
             {
-                reader = new iTextSharp0.text.pdf.PdfReader(sourceStream);
+                reader = new PdfReader(sourceStream);
             }
             else
             {
-                reader = new iTextSharp0.text.pdf.PdfReader(sourceStream, System.Text.Encoding.ASCII.GetBytes(ownerPasswordSourceFilename));
+                reader = new PdfReader(sourceStream, System.Text.Encoding.ASCII.GetBytes(ownerPasswordSourceFilename));
             }
 
             // create the stamper
-            iTextSharp0.text.pdf.PdfStamper stamper;
+            PdfStamper stamper;
 
             try
             {
-                stamper = iTextSharp0.text.pdf.PdfStamper.CreateSignature(reader, destinationStream, '\0', null, true);
+                stamper = PdfStamper.CreateSignature(reader, destinationStream, '\0', null, true);
             }
-            catch (iTextSharp0.text.DocumentException ex)
+            catch (DocumentException ex)
             {
                 reader.Close();
                 sourceStream.Seek(0, SeekOrigin.Begin);
 
                 if (ownerPasswordSourceFilename == null || ownerPasswordSourceFilename.Length == 0)
                 {
-                    reader = new iTextSharp0.text.pdf.PdfReader(sourceStream);
+                    reader = new PdfReader(sourceStream);
                 }
                 else
                 {
-                    reader = new iTextSharp0.text.pdf.PdfReader(sourceStream, System.Text.Encoding.ASCII.GetBytes(ownerPasswordSourceFilename));
+                    reader = new PdfReader(sourceStream, System.Text.Encoding.ASCII.GetBytes(ownerPasswordSourceFilename));
                 }
 
-                stamper = iTextSharp0.text.pdf.PdfStamper.CreateSignature(reader, destinationStream, '\0', null, false);
+                stamper = PdfStamper.CreateSignature(reader, destinationStream, '\0', null, false);
             }
 
             SignPDFFile(reader, stamper, selector);
@@ -384,15 +384,15 @@ namespace Jaldelio.NPDFDigitSign
         /// <param name="reader">inputstream of the PDF file.</param>
         /// <param name="stamper">outpustream of the PDF file.</param>
         /// <param name="selector">A ICertificateSelector implementation to select a certificate from the session.</param>
-        private void SignPDFFile(iTextSharp0.text.pdf.PdfReader reader, iTextSharp0.text.pdf.PdfStamper stamper, ICertificateSelector selector)
+        private void SignPDFFile(PdfReader reader, PdfStamper stamper, ICertificateSelector selector)
         {
             // select the certificate
             CertificateInfo certInfo = selector.Select(digitalSigner.Session);
-            iTextSharp0.text.Image img = null;
+            iTextSharp.text.Image img = null;
 
             if (signatureImg != null)
             {
-                img = iTextSharp0.text.Image.GetInstance(signatureImg, BaseColor.WHITE);
+                img = iTextSharp.text.Image.GetInstance(signatureImg, BaseColor.WHITE);
             }
 
             if (certInfo == null)
@@ -408,13 +408,13 @@ namespace Jaldelio.NPDFDigitSign
             Org.BouncyCastle.X509.X509Certificate[] chain = new Org.BouncyCastle.X509.X509Certificate[] { certParser.ReadCertificate(cert.RawData) };
 
 
-            iTextSharp0.text.pdf.PdfSignatureAppearance signatureAppearance = stamper.SignatureAppearance;
+            PdfSignatureAppearance signatureAppearance = stamper.SignatureAppearance;
 
             signatureAppearance.SignDate = DateTime.Now;
             signatureAppearance.Reason = signatureReason;
             signatureAppearance.Contact = signatureContact;
             signatureAppearance.Location = signatureLocation;
-            signatureAppearance.CertificationLevel = iTextSharp0.text.pdf.PdfSignatureAppearance.NOT_CERTIFIED;            
+            signatureAppearance.CertificationLevel = PdfSignatureAppearance.NOT_CERTIFIED;            
 
             int signaturePagenumber = this.signatureOnPage;
             if (signaturePagenumber < 1)
@@ -433,7 +433,7 @@ namespace Jaldelio.NPDFDigitSign
                 this.signaturePositionUpperRightX == PDFDigitalSigner.Auto ||
                 this.signaturePositionUpperRightY == PDFDigitalSigner.Auto)
             {
-                iTextSharp0.text.Rectangle pagesize = reader.GetPageSize(signaturePagenumber);
+                iTextSharp.text.Rectangle pagesize = reader.GetPageSize(signaturePagenumber);
 
                 lowerLeftX = (int)(pagesize.Width / 2);
                 lowerLeftY = 30;
@@ -442,13 +442,13 @@ namespace Jaldelio.NPDFDigitSign
             }          
 
             if (this.signatureVisible)
-                signatureAppearance.SetVisibleSignature(new iTextSharp0.text.Rectangle(lowerLeftX, lowerLeftY, upperRightX, upperRightY), signaturePagenumber, null);
+                signatureAppearance.SetVisibleSignature(new iTextSharp.text.Rectangle(lowerLeftX, lowerLeftY, upperRightX, upperRightY), signaturePagenumber, null);
 
             signatureAppearance.SetCrypto(null, chain, null, null);
             signatureAppearance.Acro6Layers = true;
 
 
-            signatureAppearance.Layer2Font = iTextSharp0.text.FontFactory.GetFont("Helvetica", this.fontSize);
+            signatureAppearance.Layer2Font = FontFactory.GetFont("Helvetica", this.fontSize);
             
 
             if (this.signatureMessage != null)
@@ -458,22 +458,22 @@ namespace Jaldelio.NPDFDigitSign
 
             if (img == null)
             {
-                signatureAppearance.Render = iTextSharp0.text.pdf.PdfSignatureAppearance.SignatureRender.Description;
+                signatureAppearance.Render = PdfSignatureAppearance.SignatureRender.Description;
             }
             else
             {
-                signatureAppearance.Render = iTextSharp0.text.pdf.PdfSignatureAppearance.SignatureRender.GraphicAndDescription;
+                signatureAppearance.Render = PdfSignatureAppearance.SignatureRender.GraphicAndDescription;
                 signatureAppearance.SignatureGraphic = img;
             }
 
 
             
             // Now the crypto dictionary
-            iTextSharp0.text.pdf.PdfSignature dic = new iTextSharp0.text.pdf.PdfSignature(iTextSharp0.text.pdf.PdfName.ADOBE_PPKMS,                                              
+            PdfSignature dic = new PdfSignature(PdfName.ADOBE_PPKMS,                                              
                 cades ? new PdfName("ETSI.CAdES.detached") : PdfName.ADBE_PKCS7_DETACHED);
 
-            dic.Date = new iTextSharp0.text.pdf.PdfDate(signatureAppearance.SignDate);                        
-            dic.Name = iTextSharp0.text.pdf.PdfPKCS7.GetSubjectFields(chain[0]).GetField("CN");            
+            dic.Date = new PdfDate(signatureAppearance.SignDate);                        
+            dic.Name = PdfPKCS7.GetSubjectFields(chain[0]).GetField("CN");            
 
             if (signatureAppearance.Reason != null)
                 dic.Reason = signatureAppearance.Reason;
@@ -486,8 +486,8 @@ namespace Jaldelio.NPDFDigitSign
                         
 
             // Set the size of the signature field
-            Dictionary<iTextSharp0.text.pdf.PdfName, int> exc = new Dictionary<iTextSharp0.text.pdf.PdfName, int>();
-            exc[iTextSharp0.text.pdf.PdfName.CONTENTS] = PDFDigitalSigner.SIGNATURESIZE * 2 + 2;
+            Dictionary<PdfName, int> exc = new Dictionary<PdfName, int>();
+            exc[PdfName.CONTENTS] = PDFDigitalSigner.SIGNATURESIZE * 2 + 2;
             signatureAppearance.PreClose(exc);            
 
             // Configure Digital Signer
@@ -519,7 +519,7 @@ namespace Jaldelio.NPDFDigitSign
             PdfDictionary dic2 = new PdfDictionary();
 
             Array.Copy(signedBytes, 0, outc, 0, signedBytes.Length);
-            dic2.Put(iTextSharp0.text.pdf.PdfName.CONTENTS, new PdfString(outc).SetHexWriting(true));
+            dic2.Put(PdfName.CONTENTS, new PdfString(outc).SetHexWriting(true));
             signatureAppearance.Close(dic2);
         }
         #endregion

@@ -5,7 +5,7 @@ using System.Text;
 using Org.BouncyCastle.Asn1.Cms;
 using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.X509.Store;
-using iTextSharp0.text.pdf;
+using iTextSharp.text.pdf;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.X509;
@@ -30,7 +30,7 @@ namespace Jaldelio.NPDFDigitSign
 		public Int32 Load(byte[] pdf)
 		{		
 			this.pdf = pdf;
-			reader = new iTextSharp0.text.pdf.PdfReader(pdf);
+			reader = new PdfReader(pdf);
 			af = reader.AcroFields;
 
 			signatures = af.GetSignatureNames();

@@ -1,15 +1,15 @@
-// Stand-in for the iTextSharp 5 members that NPDFDigitSign calls (namespace iTextSharp0.text.pdf),
+// Stand-in for the iTextSharp 5 members that NPDFDigitSign calls (namespace iTextSharp.text.pdf),
 // each handed on to iTextSharp.LGPLv2.Core, a port of iTextSharp 4.1.6; no iTextSharp 5 is served.
 // Certificates arrive as BouncyCastle 1.x objects and are handed on re-read as BouncyCastle 2.x ones.
 extern alias BC1;
+extern alias LGPL;
 
 using System;
 using System.Collections.Generic;
 using System.IO;
-using iTextSharp0.text;
-using L = iTextSharp.text.pdf;
+using L = LGPL::iTextSharp.text.pdf;
 
-namespace iTextSharp0.text.pdf
+namespace iTextSharp.text.pdf
 {
 	public class PdfObject
 	{
@@ -315,7 +315,7 @@ namespace iTextSharp0.text.pdf
 			{
 				return new PdfStamper(L.PdfStamper.CreateSignature(reader.o, os, pdfVersion, tempFile, append), reader, os);
 			}
-			catch (iTextSharp.text.DocumentException e)
+			catch (LGPL::iTextSharp.text.DocumentException e)
 			{
 				throw new DocumentException(e.Message, e);
 			}
@@ -422,7 +422,7 @@ namespace iTextSharp0.text.pdf
 
 		public void PreClose(Dictionary<PdfName, int> exclusionSizes)
 		{
-			System.util.NullValueDictionary<L.PdfName, int> exc = new System.util.NullValueDictionary<L.PdfName, int>();
+			LGPL::System.util.NullValueDictionary<L.PdfName, int> exc = new LGPL::System.util.NullValueDictionary<L.PdfName, int>();
 			foreach (KeyValuePair<PdfName, int> e in exclusionSizes)
 			{
 				exc[e.Key.N] = e.Value;

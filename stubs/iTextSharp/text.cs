@@ -1,10 +1,12 @@
-// Stand-in for the iTextSharp 5 members that NPDFDigitSign calls (namespace iTextSharp0.text),
+// Stand-in for the iTextSharp 5 members that NPDFDigitSign calls (namespace iTextSharp.text),
 // each handed on to iTextSharp.LGPLv2.Core, a port of iTextSharp 4.1.6; no iTextSharp 5 is served.
+extern alias LGPL;
+
 using System;
 using System.Drawing;
-using L = iTextSharp.text;
+using L = LGPL::iTextSharp.text;
 
-namespace iTextSharp0.text
+namespace iTextSharp.text
 {
 	public class DocumentException : Exception
 	{
