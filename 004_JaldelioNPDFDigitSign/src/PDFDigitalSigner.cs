@@ -300,7 +300,7 @@ namespace Jaldelio.NPDFDigitSign
             {
                 stamper = PdfStamper.CreateSignature(reader, fs = new FileStream(destinationFilename, FileMode.Create, FileAccess.Write), '\0', null, true);
             }
-            catch (DocumentException ex)
+            catch (DocumentException)
             {
                 if (fs != null)
                 {
@@ -358,7 +358,7 @@ namespace Jaldelio.NPDFDigitSign
             {
                 stamper = PdfStamper.CreateSignature(reader, destinationStream, '\0', null, true);
             }
-            catch (DocumentException ex)
+            catch (DocumentException)
             {
                 reader.Close();
                 sourceStream.Seek(0, SeekOrigin.Begin);
@@ -402,7 +402,7 @@ namespace Jaldelio.NPDFDigitSign
 
             int fileLength = reader.FileLength;
 
-            System.Security.Cryptography.X509Certificates.X509Certificate2 cert = new System.Security.Cryptography.X509Certificates.X509Certificate2(certInfo.rawValue);
+            X509Certificate2 cert = new X509Certificate2(certInfo.rawValue);
 
             Org.BouncyCastle.X509.X509CertificateParser certParser = new Org.BouncyCastle.X509.X509CertificateParser();
             Org.BouncyCastle.X509.X509Certificate[] chain = new Org.BouncyCastle.X509.X509Certificate[] { certParser.ReadCertificate(cert.RawData) };
@@ -504,7 +504,7 @@ namespace Jaldelio.NPDFDigitSign
             byte[] buf = new byte[8192];
             Stream rg = signatureAppearance.GetRangeStream();
             int tempBytes = 0;
-            while ((tempBytes = rg.Read(buf, 0, 8192)) > 0)
+            while ((tempBytes = rg.Read(buf, 0, buf.Length)) > 0)
             {
                 byteRangeStream.Write(buf, 0, tempBytes);
             }
