@@ -82,7 +82,7 @@ namespace Jaldelio.NPDFDigitSign
 		private float fontSize = 7f;
 		private System.Drawing.Image signatureImg;
 
-        private string ownerPasswordSourceFilename;
+        private string ownerPassword;
 		private const int SIGNATURESIZE = 9000; 
 		
 
@@ -253,8 +253,8 @@ namespace Jaldelio.NPDFDigitSign
         /// <value>The owner password.</value>
         public string OwnerPassword
         {
-            get { return this.ownerPasswordSourceFilename; }
-            set { this.ownerPasswordSourceFilename = value; }
+            get { return this.ownerPassword; }
+            set { this.ownerPassword = value; }
         }
 		
         /// <summary>
@@ -284,13 +284,13 @@ namespace Jaldelio.NPDFDigitSign
 		{
             PdfReader reader;
 
-            if (ownerPasswordSourceFilename == null || ownerPasswordSourceFilename.Length == 0)
+            if (ownerPassword == null || ownerPassword.Length == 0)
             {
                 reader = new PdfReader(sourceFilename);
             }
             else
             {
-                reader = new PdfReader(sourceFilename, System.Text.Encoding.ASCII.GetBytes(ownerPasswordSourceFilename));
+                reader = new PdfReader(sourceFilename, System.Text.Encoding.ASCII.GetBytes(ownerPassword));
             }
 
             // create the stamper
@@ -310,13 +310,13 @@ namespace Jaldelio.NPDFDigitSign
 
                 reader.Close();
 
-                if (ownerPasswordSourceFilename == null || ownerPasswordSourceFilename.Length == 0)
+                if (ownerPassword == null || ownerPassword.Length == 0)
                 {
                     reader = new PdfReader(sourceFilename);
                 }
                 else
                 {
-                    reader = new PdfReader(sourceFilename, System.Text.Encoding.ASCII.GetBytes(ownerPasswordSourceFilename));
+                    reader = new PdfReader(sourceFilename, System.Text.Encoding.ASCII.GetBytes(ownerPassword));
                 }
 
                 stamper = PdfStamper.CreateSignature(reader, fs = new FileStream(destinationFilename, FileMode.Create, FileAccess.Write), '\0', null, false);
@@ -342,13 +342,13 @@ namespace Jaldelio.NPDFDigitSign
         {
             PdfReader reader;
 
-            if (ownerPasswordSourceFilename == null || ownerPasswordSourceFilename.Length == 0)
+            if (ownerPassword == null || ownerPassword.Length == 0)
             {
                 reader = new PdfReader(sourceStream);
             }
             else
             {
-                reader = new PdfReader(sourceStream, System.Text.Encoding.ASCII.GetBytes(ownerPasswordSourceFilename));
+                reader = new PdfReader(sourceStream, System.Text.Encoding.ASCII.GetBytes(ownerPassword));
             }
 
             // create the stamper
@@ -363,13 +363,13 @@ namespace Jaldelio.NPDFDigitSign
                 reader.Close();
                 sourceStream.Seek(0, SeekOrigin.Begin);
 
-                if (ownerPasswordSourceFilename == null || ownerPasswordSourceFilename.Length == 0)
+                if (ownerPassword == null || ownerPassword.Length == 0)
                 {
                     reader = new PdfReader(sourceStream);
                 }
                 else
                 {
-                    reader = new PdfReader(sourceStream, System.Text.Encoding.ASCII.GetBytes(ownerPasswordSourceFilename));
+                    reader = new PdfReader(sourceStream, System.Text.Encoding.ASCII.GetBytes(ownerPassword));
                 }
 
                 stamper = PdfStamper.CreateSignature(reader, destinationStream, '\0', null, false);
