@@ -486,9 +486,9 @@ namespace Jaldelio.NPDFDigitSign
                         
 
             // Set the size of the signature field
-            Dictionary<PdfName, int> exc = new Dictionary<PdfName, int>();
-            exc[PdfName.CONTENTS] = PDFDigitalSigner.SIGNATURESIZE * 2 + 2;
-            signatureAppearance.PreClose(exc);            
+            Dictionary<PdfName, int> exclusionSizes = new Dictionary<PdfName, int>();
+            exclusionSizes[PdfName.CONTENTS] = PDFDigitalSigner.SIGNATURESIZE * 2 + 2;
+            signatureAppearance.PreClose(exclusionSizes);            
 
             // Configure Digital Signer
             digitalSigner.AddCACertificate = addCACertificate;
@@ -502,11 +502,11 @@ namespace Jaldelio.NPDFDigitSign
             MemoryStream byteRangeStream = new MemoryStream();
 
             byte[] buf = new byte[8192];
-            Stream rg = signatureAppearance.GetRangeStream();
-            int tempBytes = 0;
-            while ((tempBytes = rg.Read(buf, 0, buf.Length)) > 0)
+            Stream rangeStream = signatureAppearance.GetRangeStream();
+            int bytesRead = 0;
+            while ((bytesRead = rangeStream.Read(buf, 0, buf.Length)) > 0)
             {
-                byteRangeStream.Write(buf, 0, tempBytes);
+                byteRangeStream.Write(buf, 0, bytesRead);
             }
 
 
@@ -514,13 +514,13 @@ namespace Jaldelio.NPDFDigitSign
             byte[] signedBytes = digitalSigner.Sign(byteRangeStream.ToArray(), certInfo).ToByteArray();
 
             // Place normalized signature into PDF
-            byte[] outc = new byte[PDFDigitalSigner.SIGNATURESIZE];
+            byte[] paddedSignature = new byte[PDFDigitalSigner.SIGNATURESIZE];
 
-            PdfDictionary dic2 = new PdfDictionary();
+            PdfDictionary update = new PdfDictionary();
 
-            Array.Copy(signedBytes, 0, outc, 0, signedBytes.Length);
-            dic2.Put(PdfName.CONTENTS, new PdfString(outc).SetHexWriting(true));
-            signatureAppearance.Close(dic2);
+            Array.Copy(signedBytes, 0, paddedSignature, 0, signedBytes.Length);
+            update.Put(PdfName.CONTENTS, new PdfString(paddedSignature).SetHexWriting(true));
+            signatureAppearance.Close(update);
         }
         #endregion
     }	
