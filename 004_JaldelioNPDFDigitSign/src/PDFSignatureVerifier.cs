@@ -70,11 +70,7 @@ namespace Jaldelio.NPDFDigitSign
 			
             PdfString sig = (PdfString)v.Get(PdfName.CONTENTS);
 			
-            Byte[] signedbytes = sig.GetOriginalBytes();
-            
-            SignedDocument signature = SignedDocument.FromByteArray(signedbytes);
-			
-            return signature;
+            return SignedDocument.FromByteArray(sig.GetOriginalBytes());
 		}
 
         /// <summary>
