@@ -66,9 +66,9 @@ namespace Jaldelio.NPDFDigitSign
 		public SignedDocument GetSignatureRaw(Int32 index)
 		{
 			String fieldname = signatures[index];
-			PdfDictionary v = af.GetSignatureDictionary(fieldname); 
+			PdfDictionary signatureDictionary = af.GetSignatureDictionary(fieldname); 
 			
-            PdfString sig = (PdfString)v.Get(PdfName.CONTENTS);
+            PdfString sig = (PdfString)signatureDictionary.Get(PdfName.CONTENTS);
 			
             return SignedDocument.FromByteArray(sig.GetOriginalBytes());
 		}
@@ -80,17 +80,17 @@ namespace Jaldelio.NPDFDigitSign
         public SignedDocument GetSignature(Int32 index)
         {
             String fieldname = signatures[index];
-            PdfDictionary v = af.GetSignatureDictionary(fieldname);
-            PdfString sig = (PdfString)v.Get(PdfName.CONTENTS);
+            PdfDictionary signatureDictionary = af.GetSignatureDictionary(fieldname);
+            PdfString sig = (PdfString)signatureDictionary.Get(PdfName.CONTENTS);
 
-            PdfArray ranges = (PdfArray)v.Get(PdfName.BYTERANGE);
+            PdfArray ranges = (PdfArray)signatureDictionary.Get(PdfName.BYTERANGE);
                                    
             if (ranges == null || ranges.Size < 2 || ranges.Size % 2 != 0)
             {
                 throw new ArgumentException("Invalid ByteRange in signature dictionary.");
             }
 
-            MemoryStream bs = new MemoryStream();
+            MemoryStream byteRangeStream = new MemoryStream();
             for (int i = 0; i < ranges.Size; i += 2)
             {
                 PdfNumber startNumber = ranges.GetAsNumber(i);
@@ -107,19 +107,19 @@ namespace Jaldelio.NPDFDigitSign
                     throw new ArgumentException("ByteRange exceeds the document length.");
                 }
 
-                bs.Write(pdf, (int)start, (int)length);
+                byteRangeStream.Write(pdf, (int)start, (int)length);
             }
             
 
             CmsSignedData signature = new CmsSignedData(sig.GetOriginalBytes());
-            SignedData s = SignedData.GetInstance(signature.ContentInfo.Content);
+            SignedData signedData = SignedData.GetInstance(signature.ContentInfo.Content);
 
-            SignedData signatureToVerify = new SignedData(s.DigestAlgorithms, new ContentInfo(CmsObjectIdentifiers.Data,
-                new DerOctetString(bs.ToArray())), s.Certificates, s.CRLs, s.SignerInfos);
+            SignedData signatureToVerify = new SignedData(signedData.DigestAlgorithms, new ContentInfo(CmsObjectIdentifiers.Data,
+                new DerOctetString(byteRangeStream.ToArray())), signedData.Certificates, signedData.CRLs, signedData.SignerInfos);
             
-            ContentInfo ci2 = new ContentInfo(CmsObjectIdentifiers.SignedData, signatureToVerify);
+            ContentInfo contentInfo = new ContentInfo(CmsObjectIdentifiers.SignedData, signatureToVerify);
 
-            return SignedDocument.FromByteArray(ci2.GetEncoded());
+            return SignedDocument.FromByteArray(contentInfo.GetEncoded());
             
             
         }
