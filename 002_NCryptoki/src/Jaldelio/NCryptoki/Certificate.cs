@@ -20,8 +20,8 @@ namespace Jaldelio.NCryptoki
         #endregion
    
         #region Constructor
-        internal Certificate(int nSlot, int nObject, INCryptokiMngd m_ncryptoki)
-            : base(nSlot, nObject, m_ncryptoki)
+        internal Certificate(int nSession, int nObject, INCryptokiMngd m_ncryptoki)
+            : base(nSession, nObject, m_ncryptoki)
         {
             classCode = CryptokiObject.CKO_CERTIFICATE;
         }

@@ -12,8 +12,8 @@ namespace Jaldelio.NCryptoki
     public class Clock: HardwareFeature, IClock
     {
         #region Constructor
-        internal Clock(int nSlot, int nObject, INCryptokiMngd m_ncryptoki)
-            : base(nSlot, nObject, m_ncryptoki)
+        internal Clock(int nSession, int nObject, INCryptokiMngd m_ncryptoki)
+            : base(nSession, nObject, m_ncryptoki)
         {
          }
         #endregion 

@@ -31,18 +31,18 @@ namespace Jaldelio.NCryptoki
         private AttributeSet m_attributes;
         #endregion
 
-        #region Private Slot number and Object handle
-        private int m_nSlot = -1;
+        #region Private Session handle and Object handle
+        private int m_nSession = -1;
         private int m_nObject = -1;
         #endregion
 
         #region Constructor
-        internal CryptokiObject(int nSlot, int nObject, INCryptokiMngd m_ncryptoki)
+        internal CryptokiObject(int nSession, int nObject, INCryptokiMngd m_ncryptoki)
         {
             this.m_ncryptoki = m_ncryptoki;
-            m_nSlot = nSlot;
+            m_nSession = nSession;
             m_nObject = nObject;
-            m_attributes = new AttributeSet(nSlot, nObject, m_ncryptoki);
+            m_attributes = new AttributeSet(nSession, nObject, m_ncryptoki);
             classCode = (int)m_attributes[CKA.CLASS].AttributeValue;
         }
 
@@ -51,36 +51,36 @@ namespace Jaldelio.NCryptoki
         /// Creates a CryptokiObject of the appropriate type according to the value of the 
         /// CKA_CLASS attribute.
         /// </summary>
-        /// <param name="nSlot"></param>
+        /// <param name="nSession"></param>
         /// <param name="nObject"></param>
         /// <param name="m_ncryptoki"></param>
         /// <returns></returns>
-        internal static CryptokiObject CreateObject(int nSlot, int nObject, INCryptokiMngd m_ncryptoki)
+        internal static CryptokiObject CreateObject(int nSession, int nObject, INCryptokiMngd m_ncryptoki)
         {
             ObjectAttribute att = new ObjectAttribute(CKA.CLASS);
             List<ObjectAttribute> arrAttributes = new List<ObjectAttribute>();
             arrAttributes.Add(att);
-            long nErr = m_ncryptoki.C_GetAttributeValue((Int32)nSlot, (Int32)nObject, arrAttributes);
+            long nErr = m_ncryptoki.C_GetAttributeValue((Int32)nSession, (Int32)nObject, arrAttributes);
             if (nErr != CryptokiException.CKR_OK)
                 throw new CryptokiException(nErr);
             switch ((int)att.AttributeValue)
             {
                 case CKO_CERTIFICATE:
-                    return CreateCertificateObject(nSlot, nObject, m_ncryptoki);
+                    return CreateCertificateObject(nSession, nObject, m_ncryptoki);
                 case CKO_DATA:
-                    return new Data(nSlot, nObject, m_ncryptoki);
+                    return new Data(nSession, nObject, m_ncryptoki);
                 case CKO_PRIVATE_KEY:
-                    return CreatePrivateKeyObject(nSlot, nObject, m_ncryptoki);
+                    return CreatePrivateKeyObject(nSession, nObject, m_ncryptoki);
                 case CKO_PUBLIC_KEY:
-                    return CreatePublicKeyObject(nSlot, nObject, m_ncryptoki);
+                    return CreatePublicKeyObject(nSession, nObject, m_ncryptoki);
                 case CKO_SECRET_KEY:
-                    return new SecretKey(nSlot, nObject, m_ncryptoki);
+                    return new SecretKey(nSession, nObject, m_ncryptoki);
                 case CKO_DOMAIN_PARAMETERS:
-                    return new DomainParameters(nSlot, nObject, m_ncryptoki);
+                    return new DomainParameters(nSession, nObject, m_ncryptoki);
                 case CKO_HW_FEATURE:
-                    return new HardwareFeature(nSlot, nObject, m_ncryptoki);
+                    return new HardwareFeature(nSession, nObject, m_ncryptoki);
                 default:
-                    return new CryptokiObject(nSlot, nObject, m_ncryptoki);
+                    return new CryptokiObject(nSession, nObject, m_ncryptoki);
             }
 
         }
@@ -90,34 +90,34 @@ namespace Jaldelio.NCryptoki
         /// CKA_KEY_TYPE attribute and then create an object of the appropriate
         /// type and return it to the caller.
         /// </summary>
-        /// <param name="nSlot"></param>
+        /// <param name="nSession"></param>
         /// <param name="nObject"></param>
         /// <param name="m_ncryptoki"></param>
         /// <returns></returns>
-        internal static CryptokiObject CreatePrivateKeyObject(int nSlot, int nObject, INCryptokiMngd m_ncryptoki)
+        internal static CryptokiObject CreatePrivateKeyObject(int nSession, int nObject, INCryptokiMngd m_ncryptoki)
         {
             ObjectAttribute att = new ObjectAttribute(CKA.KEY_TYPE);
             List<ObjectAttribute> arrAttributes = new List<ObjectAttribute>();
             arrAttributes.Add(att);
-            long nErr = m_ncryptoki.C_GetAttributeValue((Int32)nSlot, (Int32)nObject, arrAttributes);
+            long nErr = m_ncryptoki.C_GetAttributeValue((Int32)nSession, (Int32)nObject, arrAttributes);
             if (nErr != CryptokiException.CKR_OK)
                 throw new CryptokiException(nErr);
             switch ((int)att.AttributeValue)
             {
                 case Key.CKK_RSA:
-                    return new RSAPrivateKey(nSlot, nObject, m_ncryptoki);
+                    return new RSAPrivateKey(nSession, nObject, m_ncryptoki);
                 case Key.CKK_DSA:
-                	return new DSAPrivateKey(nSlot, nObject, m_ncryptoki);
+                	return new DSAPrivateKey(nSession, nObject, m_ncryptoki);
                 case Key.CKK_EC:
-                    return new ECPrivateKey(nSlot, nObject, m_ncryptoki);
+                    return new ECPrivateKey(nSession, nObject, m_ncryptoki);
                 case Key.CKK_DH:
-                	return new DHPrivateKey(nSlot, nObject, m_ncryptoki);
+                	return new DHPrivateKey(nSession, nObject, m_ncryptoki);
                 case Key.CKK_KEA:
-                	return new KEAPrivateKey(nSlot, nObject, m_ncryptoki);
+                	return new KEAPrivateKey(nSession, nObject, m_ncryptoki);
                 case Key.CKK_X9_42_DH:
-                  	return new X942DHPrivateKey(nSlot, nObject, m_ncryptoki);
+                  	return new X942DHPrivateKey(nSession, nObject, m_ncryptoki);
                 default:
-                    return new CryptokiObject(nSlot, nObject, m_ncryptoki);
+                    return new CryptokiObject(nSession, nObject, m_ncryptoki);
             }
             
         }
@@ -125,33 +125,33 @@ namespace Jaldelio.NCryptoki
         /// <summary>
         /// With nObject.
         /// </summary>
-        /// <param name="nSlot"></param>
+        /// <param name="nSession"></param>
         /// <param name="nObject"></param>
         /// <param name="m_ncryptoki"></param>
         /// <returns></returns>
-        internal static CryptokiObject CreatePublicKeyObject(int nSlot, int nObject, INCryptokiMngd m_ncryptoki)
+        internal static CryptokiObject CreatePublicKeyObject(int nSession, int nObject, INCryptokiMngd m_ncryptoki)
         {
 
             ObjectAttribute att = new ObjectAttribute(CKA.KEY_TYPE);
             List<ObjectAttribute> arrAttributes = new List<ObjectAttribute>();
             arrAttributes.Add(att);
-            long nErr = m_ncryptoki.C_GetAttributeValue((Int32)nSlot, (Int32)nObject, arrAttributes);
+            long nErr = m_ncryptoki.C_GetAttributeValue((Int32)nSession, (Int32)nObject, arrAttributes);
             if (nErr != CryptokiException.CKR_OK)
                 throw new CryptokiException(nErr);
             switch ((int)att.AttributeValue)
             {
                 case Key.CKK_RSA:
-                    return new RSAPublicKey(nSlot, nObject, m_ncryptoki);
+                    return new RSAPublicKey(nSession, nObject, m_ncryptoki);
                 case Key.CKK_DSA:
-                	return new DSAPublicKey(nSlot, nObject, m_ncryptoki);
+                	return new DSAPublicKey(nSession, nObject, m_ncryptoki);
                 case Key.CKK_EC:
-                    return new ECPublicKey(nSlot, nObject, m_ncryptoki);
+                    return new ECPublicKey(nSession, nObject, m_ncryptoki);
                 case Key.CKK_DH:
-                	return new DHPublicKey(nSlot, nObject, m_ncryptoki);
+                	return new DHPublicKey(nSession, nObject, m_ncryptoki);
                 case Key.CKK_KEA:
-                	return new KEAPublicKey(nSlot, nObject, m_ncryptoki);
+                	return new KEAPublicKey(nSession, nObject, m_ncryptoki);
                 case Key.CKK_X9_42_DH:
-                	return new X942DHPublicKey(nSlot, nObject, m_ncryptoki);
+                	return new X942DHPublicKey(nSession, nObject, m_ncryptoki);
                 default:
                     throw new CryptokiException(-3);
             }
@@ -159,27 +159,27 @@ namespace Jaldelio.NCryptoki
         }
 
         /// <summary>
-        /// With nSlot, nObject.
+        /// With nSession, nObject.
         /// </summary>
-        /// <param name="nSlot"></param>
+        /// <param name="nSession"></param>
         /// <param name="nObject"></param>
         /// <param name="m_ncryptoki"></param>
         /// <returns></returns>
-        internal static CryptokiObject CreateCertificateObject(int nSlot, int nObject, INCryptokiMngd m_ncryptoki)
+        internal static CryptokiObject CreateCertificateObject(int nSession, int nObject, INCryptokiMngd m_ncryptoki)
         {
             ObjectAttribute att = new ObjectAttribute(CKA.CERTIFICATE_TYPE);
             List<ObjectAttribute> arrAttributes = new List<ObjectAttribute>();
             arrAttributes.Add(att);
-            long nErr = m_ncryptoki.C_GetAttributeValue((Int32)nSlot, (Int32)nObject, arrAttributes);
+            long nErr = m_ncryptoki.C_GetAttributeValue((Int32)nSession, (Int32)nObject, arrAttributes);
             if (nErr != CryptokiException.CKR_OK)
                 throw new CryptokiException(nErr);
 
             switch ((int)att.AttributeValue)
             {
                 case Certificate.CKC_X_509:
-                    return new X509Certificate(nSlot, nObject, m_ncryptoki);
+                    return new X509Certificate(nSession, nObject, m_ncryptoki);
                 case Certificate.CKC_X_509_ATTR_CERT:
-                    return new X509AttributeCertificate(nSlot, nObject, m_ncryptoki);
+                    return new X509AttributeCertificate(nSession, nObject, m_ncryptoki);
                 default:
                     throw new CryptokiException(-3);
             }
@@ -198,7 +198,7 @@ namespace Jaldelio.NCryptoki
             get
             {
                 int nSize = 0;
-                long ret = m_ncryptoki.C_GetObjectSize(m_nSlot, m_nObject, out nSize);
+                long ret = m_ncryptoki.C_GetObjectSize(m_nSession, m_nObject, out nSize);
                 if (ret != CryptokiException.CKR_OK)
                     throw new CryptokiException(ret);
                 return nSize;
@@ -221,10 +221,10 @@ namespace Jaldelio.NCryptoki
         public CryptokiObject Copy(CryptokiCollection attList)
         {
             int pNewObject;
-            long nErr = m_ncryptoki.C_CopyObject(m_nSlot, m_nObject, attList, out pNewObject);
+            long nErr = m_ncryptoki.C_CopyObject(m_nSession, m_nObject, attList, out pNewObject);
             if (nErr != CryptokiException.CKR_OK)
                 throw new CryptokiException(nErr);
-            return CreateObject(m_nSlot, pNewObject, m_ncryptoki);
+            return CreateObject(m_nSession, pNewObject, m_ncryptoki);
         }
         #endregion
 

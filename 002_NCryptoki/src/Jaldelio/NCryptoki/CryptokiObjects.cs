@@ -14,30 +14,30 @@ namespace Jaldelio.NCryptoki
     {
         #region Private Members/Fields
         private INCryptokiMngd m_ncryptoki;
-        private int m_nSlot;
+        private int m_nSession;
         #endregion
 
         #region Constructor
-        internal CryptokiObjects(int nSlot, INCryptokiMngd ncryptoki)
+        internal CryptokiObjects(int nSession, INCryptokiMngd ncryptoki)
         {
             m_ncryptoki = ncryptoki;
-            m_nSlot = nSlot;
+            m_nSession = nSession;
         }
         #endregion
 
         #region Methods
         public CryptokiCollection Find(CryptokiCollection attList, int nMaxCount)
         {
-            long ret = m_ncryptoki.C_FindObjectsInit(m_nSlot, attList);
+            long ret = m_ncryptoki.C_FindObjectsInit(m_nSession, attList);
             if (ret != CryptokiException.CKR_OK)
                 throw new CryptokiException(ret);
 
             List<int> arrHandles = new List<int>(nMaxCount);
-            ret = m_ncryptoki.C_FindObjects(m_nSlot, nMaxCount, arrHandles);
+            ret = m_ncryptoki.C_FindObjects(m_nSession, nMaxCount, arrHandles);
 
             if (ret != CryptokiException.CKR_OK)
             {
-                m_ncryptoki.C_FindObjectsFinal(m_nSlot);
+                m_ncryptoki.C_FindObjectsFinal(m_nSession);
                 throw new CryptokiException(ret);
             }
 
@@ -47,15 +47,15 @@ namespace Jaldelio.NCryptoki
                 arrObjects = new CryptokiCollection();
 
                 foreach (int i in arrHandles)
-                    arrObjects.Add(CryptokiObject.CreateObject(m_nSlot, i, m_ncryptoki));
+                    arrObjects.Add(CryptokiObject.CreateObject(m_nSession, i, m_ncryptoki));
             }
             catch (Exception ex)
             {
-                m_ncryptoki.C_FindObjectsFinal(m_nSlot);
+                m_ncryptoki.C_FindObjectsFinal(m_nSession);
                 throw ex;
             }
 
-            ret = m_ncryptoki.C_FindObjectsFinal(m_nSlot);
+            ret = m_ncryptoki.C_FindObjectsFinal(m_nSession);
             if (ret != CryptokiException.CKR_OK)
                 throw new CryptokiException(ret);
 
@@ -74,15 +74,15 @@ namespace Jaldelio.NCryptoki
         public CryptokiObject Create(CryptokiCollection attList)
         {
             int pNewObject;
-            long ret = m_ncryptoki.C_CreateObject(m_nSlot, attList, out pNewObject);
+            long ret = m_ncryptoki.C_CreateObject(m_nSession, attList, out pNewObject);
             if (ret != CryptokiException.CKR_OK)
                 throw new CryptokiException(ret);
-            return CryptokiObject.CreateObject(m_nSlot, pNewObject, m_ncryptoki);
+            return CryptokiObject.CreateObject(m_nSession, pNewObject, m_ncryptoki);
         }
 
         public int Destroy(CryptokiObject obj)
         {
-            return m_ncryptoki.C_DestroyObject(m_nSlot, obj.Handle); 
+            return m_ncryptoki.C_DestroyObject(m_nSession, obj.Handle); 
         }
 
         #endregion

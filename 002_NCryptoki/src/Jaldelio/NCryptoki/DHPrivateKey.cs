@@ -13,8 +13,8 @@ namespace Jaldelio.NCryptoki
     {
 
         #region Constructor
-        internal DHPrivateKey(int nSlot, int nObject, INCryptokiMngd m_ncryptoki)
-            : base(nSlot, nObject, m_ncryptoki)
+        internal DHPrivateKey(int nSession, int nObject, INCryptokiMngd m_ncryptoki)
+            : base(nSession, nObject, m_ncryptoki)
         {
         } 
         #endregion

@@ -12,8 +12,8 @@ namespace Jaldelio.NCryptoki
     public class DHPublicKey : PublicKey, IDHPublicKey
     {
         #region Constructor
-        internal DHPublicKey(int nSlot, int nObject, INCryptokiMngd m_ncryptoki)
-            :base(nSlot, nObject, m_ncryptoki)
+        internal DHPublicKey(int nSession, int nObject, INCryptokiMngd m_ncryptoki)
+            :base(nSession, nObject, m_ncryptoki)
         {
         }
         #endregion

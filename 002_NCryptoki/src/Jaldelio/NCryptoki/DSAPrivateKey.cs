@@ -12,8 +12,8 @@ namespace Jaldelio.NCryptoki
     public class DSAPrivateKey: PrivateKey, IDSAPrivateKey
     {
             #region Constructor
-        internal DSAPrivateKey(int nSlot, int nObject, INCryptokiMngd m_ncryptoki)
-            : base(nSlot, nObject, m_ncryptoki)
+        internal DSAPrivateKey(int nSession, int nObject, INCryptokiMngd m_ncryptoki)
+            : base(nSession, nObject, m_ncryptoki)
         {
         }
         #endregion

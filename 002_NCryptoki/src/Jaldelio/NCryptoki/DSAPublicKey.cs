@@ -12,8 +12,8 @@ namespace Jaldelio.NCryptoki
     public class DSAPublicKey: PublicKey, IDSAPublicKey
     {
         #region Constructor
-        internal DSAPublicKey(int nSlot, int nObject, INCryptokiMngd m_ncryptoki)
-            : base(nSlot, nObject, m_ncryptoki)
+        internal DSAPublicKey(int nSession, int nObject, INCryptokiMngd m_ncryptoki)
+            : base(nSession, nObject, m_ncryptoki)
         {
         }
 

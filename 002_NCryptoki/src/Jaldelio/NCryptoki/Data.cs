@@ -12,8 +12,8 @@ namespace Jaldelio.NCryptoki
     public class Data: Storage, IData
     {
         #region Constructor
-        internal Data(int nSlot, int nObject, INCryptokiMngd m_ncryptoki)
-            : base(nSlot, nObject, m_ncryptoki)
+        internal Data(int nSession, int nObject, INCryptokiMngd m_ncryptoki)
+            : base(nSession, nObject, m_ncryptoki)
         {
             classCode = CryptokiObject.CKO_DATA;
         }

@@ -17,8 +17,8 @@ namespace Jaldelio.NCryptoki
     public class DomainParameters : CryptokiObject, IDomainParameters
     {
         #region Constructor
-        internal DomainParameters(int nSlot, int nObject, INCryptokiMngd m_ncryptoki)
-            : base(nSlot, nObject, m_ncryptoki)
+        internal DomainParameters(int nSession, int nObject, INCryptokiMngd m_ncryptoki)
+            : base(nSession, nObject, m_ncryptoki)
         {
             classCode = CryptokiObject.CKO_DOMAIN_PARAMETERS;
         }

@@ -12,8 +12,8 @@ namespace Jaldelio.NCryptoki
     public class ECPrivateKey : PrivateKey, IECPrivateKey
     {
         #region Constructor
-        internal ECPrivateKey(int nSlot, int nObject, INCryptokiMngd m_ncryptoki)
-            : base(nSlot, nObject, m_ncryptoki)
+        internal ECPrivateKey(int nSession, int nObject, INCryptokiMngd m_ncryptoki)
+            : base(nSession, nObject, m_ncryptoki)
         {
         }
         #endregion

@@ -13,8 +13,8 @@ namespace Jaldelio.NCryptoki
     {
 
         #region Constructor
-        internal ECPublicKey(int nSlot, int nObject, INCryptokiMngd m_ncryptoki)
-            : base(nSlot, nObject, m_ncryptoki)
+        internal ECPublicKey(int nSession, int nObject, INCryptokiMngd m_ncryptoki)
+            : base(nSession, nObject, m_ncryptoki)
         {
         } 
         #endregion

@@ -25,8 +25,8 @@ namespace Jaldelio.NCryptoki
         #endregion
 
         #region Constructor
-        internal HardwareFeature(int nSlot, int nObject, INCryptokiMngd m_ncryptoki)
-            : base(nSlot, nObject, m_ncryptoki)
+        internal HardwareFeature(int nSession, int nObject, INCryptokiMngd m_ncryptoki)
+            : base(nSession, nObject, m_ncryptoki)
         {
         } 
         #endregion

@@ -10,8 +10,8 @@ namespace Jaldelio.NCryptoki
     [ComVisible(true)]
     public class Storage : CryptokiObject
     {
-        internal Storage(int nSlot, int nObject, INCryptokiMngd m_ncryptoki)
-            : base(nSlot, nObject, m_ncryptoki)
+        internal Storage(int nSession, int nObject, INCryptokiMngd m_ncryptoki)
+            : base(nSession, nObject, m_ncryptoki)
         {
         }
 
@@ -25,8 +25,8 @@ namespace Jaldelio.NCryptoki
     [ComVisible(true)]
     public class PrivateKey : Key
     {
-        internal PrivateKey(int nSlot, int nObject, INCryptokiMngd m_ncryptoki)
-            : base(nSlot, nObject, m_ncryptoki)
+        internal PrivateKey(int nSession, int nObject, INCryptokiMngd m_ncryptoki)
+            : base(nSession, nObject, m_ncryptoki)
         {
         }
     }
@@ -35,8 +35,8 @@ namespace Jaldelio.NCryptoki
     [ComVisible(true)]
     public class PublicKey : Key
     {
-        internal PublicKey(int nSlot, int nObject, INCryptokiMngd m_ncryptoki)
-            : base(nSlot, nObject, m_ncryptoki)
+        internal PublicKey(int nSession, int nObject, INCryptokiMngd m_ncryptoki)
+            : base(nSession, nObject, m_ncryptoki)
         {
         }
     }
@@ -45,8 +45,8 @@ namespace Jaldelio.NCryptoki
     [ComVisible(true)]
     public class SecretKey : Key
     {
-        internal SecretKey(int nSlot, int nObject, INCryptokiMngd m_ncryptoki)
-            : base(nSlot, nObject, m_ncryptoki)
+        internal SecretKey(int nSession, int nObject, INCryptokiMngd m_ncryptoki)
+            : base(nSession, nObject, m_ncryptoki)
         {
         }
     }
@@ -55,8 +55,8 @@ namespace Jaldelio.NCryptoki
     [ComVisible(true)]
     public class RSAPrivateKey : PrivateKey
     {
-        internal RSAPrivateKey(int nSlot, int nObject, INCryptokiMngd m_ncryptoki)
-            : base(nSlot, nObject, m_ncryptoki)
+        internal RSAPrivateKey(int nSession, int nObject, INCryptokiMngd m_ncryptoki)
+            : base(nSession, nObject, m_ncryptoki)
         {
         }
 
@@ -75,8 +75,8 @@ namespace Jaldelio.NCryptoki
     [ComVisible(true)]
     public class RSAPublicKey : PublicKey
     {
-        internal RSAPublicKey(int nSlot, int nObject, INCryptokiMngd m_ncryptoki)
-            : base(nSlot, nObject, m_ncryptoki)
+        internal RSAPublicKey(int nSession, int nObject, INCryptokiMngd m_ncryptoki)
+            : base(nSession, nObject, m_ncryptoki)
         {
         }
 
@@ -100,8 +100,8 @@ namespace Jaldelio.NCryptoki
     [ComVisible(true)]
     public class X942DHPrivateKey : PrivateKey
     {
-        internal X942DHPrivateKey(int nSlot, int nObject, INCryptokiMngd m_ncryptoki)
-            : base(nSlot, nObject, m_ncryptoki)
+        internal X942DHPrivateKey(int nSession, int nObject, INCryptokiMngd m_ncryptoki)
+            : base(nSession, nObject, m_ncryptoki)
         {
         }
     }
@@ -110,8 +110,8 @@ namespace Jaldelio.NCryptoki
     [ComVisible(true)]
     public class X942DHPublicKey : PublicKey
     {
-        internal X942DHPublicKey(int nSlot, int nObject, INCryptokiMngd m_ncryptoki)
-            : base(nSlot, nObject, m_ncryptoki)
+        internal X942DHPublicKey(int nSession, int nObject, INCryptokiMngd m_ncryptoki)
+            : base(nSession, nObject, m_ncryptoki)
         {
         }
     }

@@ -10,8 +10,8 @@ namespace Jaldelio.NCryptoki
     [ComVisible(true)]
     public class X509Certificate : Certificate, IX509Certificate
     {
-        internal X509Certificate(int nSlot, int nObject, INCryptokiMngd m_ncryptoki)
-            : base(nSlot, nObject, m_ncryptoki)
+        internal X509Certificate(int nSession, int nObject, INCryptokiMngd m_ncryptoki)
+            : base(nSession, nObject, m_ncryptoki)
         {
         }
 
@@ -33,8 +33,8 @@ namespace Jaldelio.NCryptoki
     [ComVisible(true)]
     public class X509AttributeCertificate : Certificate, IX509AttributeCertificate
     {
-        internal X509AttributeCertificate(int nSlot, int nObject, INCryptokiMngd m_ncryptoki)
-            : base(nSlot, nObject, m_ncryptoki)
+        internal X509AttributeCertificate(int nSession, int nObject, INCryptokiMngd m_ncryptoki)
+            : base(nSession, nObject, m_ncryptoki)
         {
         }
 
