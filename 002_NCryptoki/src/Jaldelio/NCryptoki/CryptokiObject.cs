@@ -60,7 +60,7 @@ namespace Jaldelio.NCryptoki
             ObjectAttribute att = new ObjectAttribute(CKA.CLASS);
             List<ObjectAttribute> arrAttributes = new List<ObjectAttribute>();
             arrAttributes.Add(att);
-            long nErr = m_ncryptoki.C_GetAttributeValue((Int32)nSession, (Int32)nObject, arrAttributes);
+            long nErr = m_ncryptoki.C_GetAttributeValue(nSession, nObject, arrAttributes);
             if (nErr != CryptokiException.CKR_OK)
                 throw new CryptokiException(nErr);
             switch ((int)att.AttributeValue)
@@ -99,7 +99,7 @@ namespace Jaldelio.NCryptoki
             ObjectAttribute att = new ObjectAttribute(CKA.KEY_TYPE);
             List<ObjectAttribute> arrAttributes = new List<ObjectAttribute>();
             arrAttributes.Add(att);
-            long nErr = m_ncryptoki.C_GetAttributeValue((Int32)nSession, (Int32)nObject, arrAttributes);
+            long nErr = m_ncryptoki.C_GetAttributeValue(nSession, nObject, arrAttributes);
             if (nErr != CryptokiException.CKR_OK)
                 throw new CryptokiException(nErr);
             switch ((int)att.AttributeValue)
@@ -135,7 +135,7 @@ namespace Jaldelio.NCryptoki
             ObjectAttribute att = new ObjectAttribute(CKA.KEY_TYPE);
             List<ObjectAttribute> arrAttributes = new List<ObjectAttribute>();
             arrAttributes.Add(att);
-            long nErr = m_ncryptoki.C_GetAttributeValue((Int32)nSession, (Int32)nObject, arrAttributes);
+            long nErr = m_ncryptoki.C_GetAttributeValue(nSession, nObject, arrAttributes);
             if (nErr != CryptokiException.CKR_OK)
                 throw new CryptokiException(nErr);
             switch ((int)att.AttributeValue)
@@ -170,7 +170,7 @@ namespace Jaldelio.NCryptoki
             ObjectAttribute att = new ObjectAttribute(CKA.CERTIFICATE_TYPE);
             List<ObjectAttribute> arrAttributes = new List<ObjectAttribute>();
             arrAttributes.Add(att);
-            long nErr = m_ncryptoki.C_GetAttributeValue((Int32)nSession, (Int32)nObject, arrAttributes);
+            long nErr = m_ncryptoki.C_GetAttributeValue(nSession, nObject, arrAttributes);
             if (nErr != CryptokiException.CKR_OK)
                 throw new CryptokiException(nErr);
 
