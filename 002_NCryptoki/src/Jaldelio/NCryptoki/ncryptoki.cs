@@ -242,8 +242,8 @@ namespace Jaldelio.NCryptoki
 		/// Internal constructor: only code in this assembly creates keys. All three arguments go
 		/// unchanged to the Storage base.
 		/// </summary>
-		internal Key(int t, int _as, Jaldelio.NCryptoki.INCryptokiMngd by)
-			: base(t, _as, by)
+		internal Key(int nSession, int nObject, Jaldelio.NCryptoki.INCryptokiMngd m_ncryptoki)
+			: base(nSession, nObject, m_ncryptoki)
 		{
 		}
 
@@ -380,8 +380,8 @@ namespace Jaldelio.NCryptoki
 		/// <summary>
 		/// Adds nothing to its DSA base and only forwards the constructor arguments.
 		/// </summary>
-		internal KEAPrivateKey(int t, int _as, INCryptokiMngd by)
-			: base(t, _as, by)
+		internal KEAPrivateKey(int nSession, int nObject, INCryptokiMngd m_ncryptoki)
+			: base(nSession, nObject, m_ncryptoki)
 		{
 		}
 	}
@@ -389,8 +389,8 @@ namespace Jaldelio.NCryptoki
 	[ComVisible(true), ClassInterface(ClassInterfaceType.AutoDual), GuidAttribute("8B588B67-2547-4789-8C84-D71FE1235200")]
 	public class KEAPublicKey : DSAPublicKey
 	{
-		internal KEAPublicKey(int t, int _as, INCryptokiMngd by)
-			: base(t, _as, by)
+		internal KEAPublicKey(int nSession, int nObject, INCryptokiMngd m_ncryptoki)
+			: base(nSession, nObject, m_ncryptoki)
 		{
 		}
 	}
