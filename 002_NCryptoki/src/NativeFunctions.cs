@@ -14,7 +14,7 @@ internal sealed partial class NativeModule
 		OutHandleCall getFunctionList = (OutHandleCall)Marshal.GetDelegateForFunctionPointer(NativeLibraryLoader.LookupSymbol(libraryHandle, "C_GetFunctionList"), typeof(OutHandleCall));
 		IntPtr pointer;
 		int result = getFunctionList(out pointer);
-		if (result != 0)
+		if (result != Jaldelio.NCryptoki.CryptokiException.CKR_OK)
 		{
 			throw new Jaldelio.NCryptoki.CryptokiException(result);
 		}

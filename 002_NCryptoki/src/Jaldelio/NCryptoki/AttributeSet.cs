@@ -28,7 +28,7 @@ namespace Jaldelio.NCryptoki
 				List<ObjectAttribute> attributes = new List<ObjectAttribute>();
 				attributes.Add(attribute);
 				int result = cryptoki.C_GetAttributeValue(sessionHandle, objectHandle, attributes);
-				if (result != 0)
+				if (result != CryptokiException.CKR_OK)
 				{
 					throw new CryptokiException(result);
 				}
@@ -39,7 +39,7 @@ namespace Jaldelio.NCryptoki
 				List<ObjectAttribute> attributes = new List<ObjectAttribute>();
 				attributes.Add(value);
 				long result = cryptoki.C_SetAttributeValue(sessionHandle, objectHandle, attributes);
-				if (result != 0L)
+				if (result != CryptokiException.CKR_OK)
 				{
 					throw new CryptokiException(result);
 				}
