@@ -138,7 +138,7 @@ internal sealed class NativeLibraryLoader
 
 	internal static int SizeOfType(Type type)
 	{
-		if ((object)type == null)
+		if (type == null)
 		{
 			throw new ArgumentNullException(StringResources.ResolveString(-473716965));
 		}
@@ -192,7 +192,7 @@ internal sealed class NativeLibraryLoader
 		{
 			throw new ArgumentNullException(StringResources.ResolveString(-473716977));
 		}
-		if ((object)type == null)
+		if (type == null)
 		{
 			throw new ArgumentNullException(StringResources.ResolveString(-473716965));
 		}

@@ -253,7 +253,7 @@ namespace Jaldelio.NCryptoki
 			{
 				// Unboxes the KEY_TYPE attribute value straight to int, so the stored value must
 				// be a boxed int.
-				return (int)Attributes[(int)CKA.KEY_TYPE].AttributeValue;
+				return (int)Attributes[CKA.KEY_TYPE].AttributeValue;
 			}
 		}
 
@@ -289,7 +289,7 @@ namespace Jaldelio.NCryptoki
 		{
 			get
 			{
-				return (int)Attributes[(int)CKA.KEY_GEN_MECHANISM].AttributeValue;
+				return (int)Attributes[CKA.KEY_GEN_MECHANISM].AttributeValue;
 			}
 		}
 
@@ -323,7 +323,7 @@ namespace Jaldelio.NCryptoki
 			get
 			{
 				// Returns the attribute value cast to byte[], with no copy made in this getter.
-				return (byte[])Attributes[(int)CKA.ID].AttributeValue;
+				return (byte[])Attributes[CKA.ID].AttributeValue;
 			}
 		}
 
@@ -333,7 +333,7 @@ namespace Jaldelio.NCryptoki
 			{
 				// Both date getters return the attribute value cast to string. A value of any
 				// other type throws InvalidCastException.
-				return (string)Attributes[(int)CKA.START_DATE].AttributeValue;
+				return (string)Attributes[CKA.START_DATE].AttributeValue;
 			}
 		}
 
@@ -341,7 +341,7 @@ namespace Jaldelio.NCryptoki
 		{
 			get
 			{
-				return (string)Attributes[(int)CKA.END_DATE].AttributeValue;
+				return (string)Attributes[CKA.END_DATE].AttributeValue;
 			}
 		}
 
@@ -350,7 +350,7 @@ namespace Jaldelio.NCryptoki
 			get
 			{
 				// Unboxes to bool, so the DERIVE and LOCAL attribute values must be boxed bools.
-				return (bool)Attributes[(int)CKA.DERIVE].AttributeValue;
+				return (bool)Attributes[CKA.DERIVE].AttributeValue;
 			}
 		}
 
@@ -358,7 +358,7 @@ namespace Jaldelio.NCryptoki
 		{
 			get
 			{
-				return (bool)Attributes[(int)CKA.LOCAL].AttributeValue;
+				return (bool)Attributes[CKA.LOCAL].AttributeValue;
 			}
 		}
 
