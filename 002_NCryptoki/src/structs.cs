@@ -11,13 +11,13 @@ internal sealed class LibraryUtility
 [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode, Pack = 1)]
 internal sealed class FunctionList
 {
-	public IntPtr InitializeFunction = IntPtr.Zero;
+	public IntPtr CreateMutex = IntPtr.Zero;
 
-	public IntPtr FinalizeFunction = IntPtr.Zero;
+	public IntPtr DestroyMutex = IntPtr.Zero;
 
-	public IntPtr GetInfoFunction = IntPtr.Zero;
+	public IntPtr LockMutex = IntPtr.Zero;
 
-	public IntPtr GetFunctionListFunction = IntPtr.Zero;
+	public IntPtr UnlockMutex = IntPtr.Zero;
 
 	public uint flags;
 
