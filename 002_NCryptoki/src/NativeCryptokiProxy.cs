@@ -50,10 +50,10 @@ internal sealed partial class NativeCryptokiProxy
 
     public override int C_Initialize(bool multithreading)
     {
-        FunctionList args = null;
+        InitializeArgs args = null;
         if (multithreading)
         {
-            args = new FunctionList();
+            args = new InitializeArgs();
             args.flags = CKF_OS_LOCKING_OK;
         }
         return PKCS11.C_Initialize(args);

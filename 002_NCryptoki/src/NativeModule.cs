@@ -48,7 +48,7 @@ internal sealed partial class NativeModule : IDisposable
 	}
 
 	[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-	internal delegate int ProcessStructCall(FunctionList functionList);
+	internal delegate int ProcessStructCall(InitializeArgs initArgs);
 
 	[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 	internal delegate int HandleCall(IntPtr pointer);

@@ -9,7 +9,7 @@ internal sealed class LibraryUtility
 }
 
 [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode, Pack = 1)]
-internal sealed class FunctionList
+internal sealed class InitializeArgs
 {
 	public IntPtr CreateMutex = IntPtr.Zero;
 
@@ -23,7 +23,7 @@ internal sealed class FunctionList
 
 	public IntPtr reservedPointer = IntPtr.Zero;
 
-	public FunctionList()
+	public InitializeArgs()
 	{
 	}
 }

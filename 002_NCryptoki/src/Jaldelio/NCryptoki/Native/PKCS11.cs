@@ -25,9 +25,9 @@ namespace Jaldelio.NCryptoki.Native
 			}
 		}
 
-		internal static int C_Initialize(FunctionList functionList)
+		internal static int C_Initialize(InitializeArgs initArgs)
 		{
-			return module.Functions.C_Initialize(functionList);
+			return module.Functions.C_Initialize(initArgs);
 		}
 
 		internal static int C_Finalize(IntPtr pointer)
