@@ -25,8 +25,7 @@ namespace Jaldelio.ASN1
         {
             if (obj.getTag() != bitStringTag)
             {
-                object[] objArray1 = new object[] { EncodedStrings.Get(1484827905), obj.getTag(), EncodedStrings.Get(1484828021), bitStringTag };
-                throw new ASN1ObjectNotFoundException(string.Concat(objArray1));
+                throw new ASN1ObjectNotFoundException(string.Concat(EncodedStrings.Get(1484827905), obj.getTag(), EncodedStrings.Get(1484828021), bitStringTag));
             }
         }
 
@@ -38,8 +37,7 @@ namespace Jaldelio.ASN1
         {
             if (this.getTag() != bitStringTag)
             {
-                object[] objArray1 = new object[] { EncodedStrings.Get(1484827905), this.getTag(), EncodedStrings.Get(1484828021), bitStringTag };
-                throw new ASN1ObjectNotFoundException(string.Concat(objArray1));
+                throw new ASN1ObjectNotFoundException(string.Concat(EncodedStrings.Get(1484827905), this.getTag(), EncodedStrings.Get(1484828021), bitStringTag));
             }
             this.unusedBits = this.getValue()[0];
             if (this.getLength() > 1 && this.getValue()[1] == ASN1Sequence.TAG)
@@ -56,8 +54,7 @@ namespace Jaldelio.ASN1
         {
             if (this.getTag() != bitStringTag)
             {
-                object[] objArray1 = new object[] { EncodedStrings.Get(1484827905), this.getTag(), EncodedStrings.Get(1484828021), bitStringTag };
-                throw new ASN1ObjectNotFoundException(string.Concat(objArray1));
+                throw new ASN1ObjectNotFoundException(string.Concat(EncodedStrings.Get(1484827905), this.getTag(), EncodedStrings.Get(1484828021), bitStringTag));
             }
         }
 

@@ -13,8 +13,7 @@ namespace Jaldelio.ASN1
         {
             if ((obj.getTag() & 240) != TAG)
             {
-                object[] objArray1 = new object[] { EncodedStrings.Get(1484827905), obj.getTag(), EncodedStrings.Get(1484828021), TAG };
-                throw new ASN1ObjectNotFoundException(string.Concat(objArray1));
+                throw new ASN1ObjectNotFoundException(string.Concat(EncodedStrings.Get(1484827905), obj.getTag(), EncodedStrings.Get(1484828021), TAG));
             }
         }
 
@@ -22,8 +21,7 @@ namespace Jaldelio.ASN1
         {
             if ((this.getTag() & 240) != TAG)
             {
-                object[] objArray1 = new object[] { EncodedStrings.Get(1484827905), this.getTag(), EncodedStrings.Get(1484828021), TAG };
-                throw new ASN1ObjectNotFoundException(string.Concat(objArray1));
+                throw new ASN1ObjectNotFoundException(string.Concat(EncodedStrings.Get(1484827905), this.getTag(), EncodedStrings.Get(1484828021), TAG));
             }
         }
 
@@ -35,8 +33,7 @@ namespace Jaldelio.ASN1
         {
             if ((this.getTag() & 240) != TAG)
             {
-                object[] objArray1 = new object[] { EncodedStrings.Get(1484827905), this.getTag(), EncodedStrings.Get(1484828021), TAG };
-                throw new ASN1ObjectNotFoundException(string.Concat(objArray1));
+                throw new ASN1ObjectNotFoundException(string.Concat(EncodedStrings.Get(1484827905), this.getTag(), EncodedStrings.Get(1484828021), TAG));
             }
         }
 

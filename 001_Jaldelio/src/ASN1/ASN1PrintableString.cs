@@ -19,8 +19,7 @@ namespace Jaldelio.ASN1
         {
             if (obj.getTag() != printableStringTag)
             {
-                object[] objArray1 = new object[] { EncodedStrings.Get(1484827905), obj.getTag(), EncodedStrings.Get(1484828021), printableStringTag };
-                throw new ASN1ObjectNotFoundException(string.Concat(objArray1));
+                throw new ASN1ObjectNotFoundException(string.Concat(EncodedStrings.Get(1484827905), obj.getTag(), EncodedStrings.Get(1484828021), printableStringTag));
             }
         }
 
@@ -28,8 +27,7 @@ namespace Jaldelio.ASN1
         {
             if (this.getTag() != printableStringTag)
             {
-                object[] objArray1 = new object[] { EncodedStrings.Get(1484827905), this.getTag(), EncodedStrings.Get(1484828021), printableStringTag };
-                throw new ASN1ObjectNotFoundException(string.Concat(objArray1));
+                throw new ASN1ObjectNotFoundException(string.Concat(EncodedStrings.Get(1484827905), this.getTag(), EncodedStrings.Get(1484828021), printableStringTag));
             }
         }
 
@@ -37,8 +35,7 @@ namespace Jaldelio.ASN1
         {
             if (this.getTag() != printableStringTag)
             {
-                object[] objArray1 = new object[] { EncodedStrings.Get(1484827905), this.getTag(), EncodedStrings.Get(1484828021), printableStringTag };
-                throw new ASN1ObjectNotFoundException(string.Concat(objArray1));
+                throw new ASN1ObjectNotFoundException(string.Concat(EncodedStrings.Get(1484827905), this.getTag(), EncodedStrings.Get(1484828021), printableStringTag));
             }
         }
 

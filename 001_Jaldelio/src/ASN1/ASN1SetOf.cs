@@ -13,8 +13,7 @@ namespace Jaldelio.ASN1
         {
             if (obj.getTag() != setOfTag)
             {
-                object[] objArray1 = new object[] { EncodedStrings.Get(1484827905), obj.getTag(), EncodedStrings.Get(1484828021), setOfTag };
-                throw new ASN1ObjectNotFoundException(string.Concat(objArray1));
+                throw new ASN1ObjectNotFoundException(string.Concat(EncodedStrings.Get(1484827905), obj.getTag(), EncodedStrings.Get(1484828021), setOfTag));
             }
         }
 
@@ -26,8 +25,7 @@ namespace Jaldelio.ASN1
         {
             if (this.getTag() != setOfTag)
             {
-                object[] objArray1 = new object[] { EncodedStrings.Get(1484827905), this.getTag(), EncodedStrings.Get(1484828021), setOfTag };
-                throw new ASN1ObjectNotFoundException(string.Concat(objArray1));
+                throw new ASN1ObjectNotFoundException(string.Concat(EncodedStrings.Get(1484827905), this.getTag(), EncodedStrings.Get(1484828021), setOfTag));
             }
         }
 
@@ -39,8 +37,7 @@ namespace Jaldelio.ASN1
         {
             if (this.getTag() != setOfTag)
             {
-                object[] objArray1 = new object[] { EncodedStrings.Get(1484827905), this.getTag(), EncodedStrings.Get(1484828021), setOfTag };
-                throw new ASN1ObjectNotFoundException(string.Concat(objArray1));
+                throw new ASN1ObjectNotFoundException(string.Concat(EncodedStrings.Get(1484827905), this.getTag(), EncodedStrings.Get(1484828021), setOfTag));
             }
         }
 

@@ -17,8 +17,7 @@ namespace Jaldelio.ASN1
         {
             if (obj.getTag() != TAG)
             {
-                object[] objArray1 = new object[] { EncodedStrings.Get(1484827905), obj.getTag(), EncodedStrings.Get(1484828021), TAG };
-                throw new ASN1ObjectNotFoundException(string.Concat(objArray1));
+                throw new ASN1ObjectNotFoundException(string.Concat(EncodedStrings.Get(1484827905), obj.getTag(), EncodedStrings.Get(1484828021), TAG));
             }
         }
 
@@ -26,8 +25,7 @@ namespace Jaldelio.ASN1
         {
             if (this.getTag() != TAG)
             {
-                object[] objArray1 = new object[] { EncodedStrings.Get(1484827905), this.getTag(), EncodedStrings.Get(1484828021), TAG };
-                throw new ASN1ObjectNotFoundException(string.Concat(objArray1));
+                throw new ASN1ObjectNotFoundException(string.Concat(EncodedStrings.Get(1484827905), this.getTag(), EncodedStrings.Get(1484828021), TAG));
             }
         }
 
@@ -42,8 +40,7 @@ namespace Jaldelio.ASN1
         {
             if (this.getTag() != TAG)
             {
-                object[] objArray1 = new object[] { EncodedStrings.Get(1484827905), this.getTag(), EncodedStrings.Get(1484828021), TAG };
-                throw new ASN1ObjectNotFoundException(string.Concat(objArray1));
+                throw new ASN1ObjectNotFoundException(string.Concat(EncodedStrings.Get(1484827905), this.getTag(), EncodedStrings.Get(1484828021), TAG));
             }
         }
 
