@@ -89,13 +89,12 @@ namespace Jaldelio.ASN1
         private int AccOffset(int count)
         {
             byte[] curV = this.getValue();
-            int num2 = 0;
+            int offset = 0;
             for (int i = 0; i < count; i++)
             {
-                int num4 = new ASN1Object(curV, num2, curV.Length - num2).getSerializedLength();
-                num2 += num4;
+                offset += new ASN1Object(curV, offset, curV.Length - offset).getSerializedLength();
             }
-            return num2;
+            return offset;
         }
 
         /// <summary>
