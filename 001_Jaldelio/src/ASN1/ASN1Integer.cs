@@ -84,14 +84,12 @@ namespace Jaldelio.ASN1
 
         public int intValue()
         {
-            BigInteger num = new BigInteger(this.getValue());
-            return num.intValue();
+            return new BigInteger(this.getValue()).intValue();
         }
 
         public long longValue()
         {
-            BigInteger num = new BigInteger(this.getValue());
-            return num.longValue();
+            return new BigInteger(this.getValue()).longValue();
         }
 
         /// <summary>
