@@ -103,16 +103,16 @@ namespace Jaldelio.ASN1
                 // zero, and that terminating pair is not stored.
                 if (numBytes == 0x80)
                 {
-                    bool flag = false;
+                    bool endFound = false;
                     byte cur = ins.ReadByte();
-                    while (!flag)
+                    while (!endFound)
                     {
                         if (cur == 0)
                         {
                             byte lookAhead = ins.ReadByte();
                             if (lookAhead == 0)
                             {
-                                flag = true;
+                                endFound = true;
                                 continue;
                             }
                             wr.Write(cur);

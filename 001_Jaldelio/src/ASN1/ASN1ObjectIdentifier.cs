@@ -45,15 +45,15 @@ namespace Jaldelio.ASN1
             MemoryStream ostr = new MemoryStream();
             BinaryWriter outs = new BinaryWriter(ostr);
             StringTokenizer tk = new StringTokenizer(strObjId, EncodedStrings.Get(1484825815));
-            int temp = (0x28 * (int) uint.Parse(tk.nextToken())) + (int) uint.Parse(tk.nextToken());
-            if (temp > 0xff)
+            int firstByte = (0x28 * (int) uint.Parse(tk.nextToken())) + (int) uint.Parse(tk.nextToken());
+            if (firstByte > 0xff)
             {
                 throw new ASN1BadObjectIdException(strObjId);
             }
             try
             {
                 uint digit;
-                outs.Write((byte) temp);
+                outs.Write((byte) firstByte);
                 while (tk.hasMoreTokens())
                 {
                     digit = uint.Parse(tk.nextToken());
