@@ -269,12 +269,10 @@ namespace Jaldelio.ASN1
                 outdata = new byte[totallength];
                 outdata[0] = this.getTag();
                 outdata[1] = (byte) (0x80 + lenOfLength);
-                int j = 0;
                 tmp = length;
                 for (i = 0; i < lenOfLength; i++)
                 {
-                    j = tmp;
-                    outdata[2 + ((lenOfLength - i) - 1)] = (byte) j;
+                    outdata[2 + ((lenOfLength - i) - 1)] = (byte) tmp;
                     tmp /= 0x100;
                 }
                 this.getValue().CopyTo(outdata, 2 + lenOfLength);

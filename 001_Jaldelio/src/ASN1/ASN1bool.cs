@@ -31,9 +31,7 @@ namespace Jaldelio.ASN1
 
         public ASN1bool(bool b) : base(TAG, null)
         {
-            byte[] buffer;
-            (buffer = new byte[1])[0] = b ? ((byte) 1) : ((byte) 0);
-            this.setValue(buffer);
+            this.setValue(new byte[] { b ? ((byte) 1) : ((byte) 0) });
         }
 
         public ASN1bool(byte[] btContent, int offset, int length) : base(btContent, offset, length)
