@@ -69,11 +69,11 @@ namespace Jaldelio.ASN1
             this.encapsulated = bEncapsulated;
             if (bEncapsulated)
             {
-                byte[] buffer;
                 ASN1Sequence seq = new ASN1Sequence();
                 seq.addElement(new ASN1Integer(btVal));
                 byte[] src = seq.toByteArray();
-                (buffer = new byte[src.Length + 1])[0] = unusedbit;
+                byte[] buffer = new byte[src.Length + 1];
+                buffer[0] = unusedbit;
                 Array.Copy(src, 0, buffer, 1, src.Length);
                 this.setValue(buffer);
             }
