@@ -66,7 +66,7 @@ namespace Jaldelio.ASN1
 
         public ASN1Object(byte btTag, byte[] btValue)
         {
-            this.tag = (short) btTag;
+            this.tag = btTag;
             this.setValue(btValue);
         }
 
@@ -132,7 +132,7 @@ namespace Jaldelio.ASN1
                     // of 0x012C = 300.
                     if ((numBytes & 0x80) == 0x80)
                     {
-                        numBytes = (byte) (numBytes & 0x7f);
+                        numBytes = numBytes & 0x7f;
                         byte[] bytes;
                         try
                         {
