@@ -271,11 +271,11 @@ namespace Jaldelio.RFC2289 {
 		/// Reverse lookup: scans the comma-split list comparing upper-cased forms, so matching
 		/// ignores case, and returns the zero-based position, or -1 when nothing matches.
 		/// </summary>
-		private static int stoi(string stoi_index) {
+		private static int stoi(string word) {
 			string lists = HRFDictionary.GetWords();
 			string[] stoiList = lists.Split(',');
 			int i = 0;
-			for( ; ( i < stoiList.Length ) && ( !stoiList[ i ].ToUpper().Equals( stoi_index.ToUpper() ) )  ; i++ ) ;
+			for( ; ( i < stoiList.Length ) && ( !stoiList[ i ].ToUpper().Equals( word.ToUpper() ) )  ; i++ ) ;
 			if( i < stoiList.Length )
 				return i;
 			else
