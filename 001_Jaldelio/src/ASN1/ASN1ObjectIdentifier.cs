@@ -52,23 +52,23 @@ namespace Jaldelio.ASN1
             }
             try
             {
-                uint digit;
+                uint arc;
                 outs.Write((byte) firstByte);
                 while (tk.hasMoreTokens())
                 {
-                    digit = uint.Parse(tk.nextToken());
+                    arc = uint.Parse(tk.nextToken());
                     int groups = 1;
                     // Counts the seven-bit groups the arc needs, capped at five, which covers all
                     // 32 bits of a uint.
-                    while ((groups < 5) && ((digit >> (7 * groups)) != 0))
+                    while ((groups < 5) && ((arc >> (7 * groups)) != 0))
                     {
                         groups++;
                     }
                     for (int g = groups - 1; g > 0; g--)
                     {
-                        outs.Write((byte) (((digit >> (7 * g)) & 0x7f) | 0x80));
+                        outs.Write((byte) (((arc >> (7 * g)) & 0x7f) | 0x80));
                     }
-                    outs.Write((byte) (digit & 0x7f));
+                    outs.Write((byte) (arc & 0x7f));
                 }
                 // Closing the writer also closes the MemoryStream, but ToArray still works on it
                 // afterward.
