@@ -130,8 +130,7 @@ namespace Jaldelio.RFC2289 {
 
 			string res = string.Empty;
 			foreach( ushort us in buffer2 ) {
-				string tempS = itos( us );
-				res += tempS + " ";
+				res += itos( us ) + " ";
 			}
 
 			return res;

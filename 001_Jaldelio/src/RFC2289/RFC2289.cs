@@ -38,9 +38,7 @@ namespace Jaldelio.RFC2289
 		{
 			string s = strSeed + pwd; //the seed + pwd combined
 
-			byte[] tmp = Encoding.ASCII.GetBytes(s); 
-
-			return compute(tmp);
+			return compute(Encoding.ASCII.GetBytes(s));
 
 		}
 
