@@ -46,8 +46,8 @@ namespace Jaldelio.NDigitSign
             Console.WriteLine(I18N.strings.GetString("OCSPVerifier_PerformOCSPCheckOnURL") + url + I18N.strings.GetString("dot"));
             OcspReq request = GenerateOCSPRequest(cert);
 
-            byte[] array = PostData(url, request.GetEncoded(), I18N.strings.GetString("OCSPVerifier_ApplicationOCSPRequest"), I18N.strings.GetString("OCSPVerifier_ApplicationOCSPResponse"));
-            return ProcessOCSPResponse(cert, array);
+            byte[] response = PostData(url, request.GetEncoded(), I18N.strings.GetString("OCSPVerifier_ApplicationOCSPRequest"), I18N.strings.GetString("OCSPVerifier_ApplicationOCSPResponse"));
+            return ProcessOCSPResponse(cert, response);
         }
 
         public static byte[] PostData(string url, byte[] data, string contentType, string accept)
@@ -63,10 +63,9 @@ namespace Jaldelio.NDigitSign
         public static byte[] ToByteArray(Stream stream)
         {
             byte[] buff = new byte[BufferSize];
-            Stream inputStream = stream;
             MemoryStream outputStream = new MemoryStream();
             int read = 0;
-            while ((read = inputStream.Read(buff, 0, buff.Length)) > 0)
+            while ((read = stream.Read(buff, 0, buff.Length)) > 0)
             {
                 outputStream.Write(buff, 0, read);
             }
@@ -121,16 +120,16 @@ namespace Jaldelio.NDigitSign
                     VerifyResponseAppliesToCert(c, resp.GetCertID());
                     VerifyBasicResponseCurrent(resp);
                     CheckBasicResponseCurrent(resp);
-                    object o = resp.GetCertStatus();
-                    if (o == CertificateStatus.Good)
+                    object status = resp.GetCertStatus();
+                    if (status == CertificateStatus.Good)
                     {
                         retVal = RevocationStatus.Good;
                     }
-                    else if (o is RevokedStatus)
+                    else if (status is RevokedStatus)
                     {
                         retVal = RevocationStatus.Revoked;
                     }
-                    else if (o is UnknownStatus)
+                    else if (status is UnknownStatus)
                     {
                         retVal = RevocationStatus.Unknown;
                     }
@@ -185,7 +184,6 @@ namespace Jaldelio.NDigitSign
         {
             if (singleResp.NextUpdate != null)
             {
-                DateTime nextUpd = singleResp.NextUpdate.Value;
                 if (singleResp.NextUpdate.Value.Ticks <= DateTime.UtcNow.Ticks)
                 {
                     throw new Exception(I18N.strings.GetString("OCSPVerifier_ResponseOutOfDate"));
@@ -211,12 +209,12 @@ namespace Jaldelio.NDigitSign
         private static void VerifyResponseAppliesToCert(X509Certificate certToCheck, CertificateID certId)
         {
             // verify the response
-            CertificateID cert1 = new CertificateID(GenerateCertIDToCheck(new AlgorithmIdentifier(new DerObjectIdentifier(I18N.strings.GetString("OCSPVerifier_DerObjectIdentifier")), DerNull.Instance), certToCheck));
-            if (!(cert1.SerialNumber.Equals(certId.SerialNumber)))
+            CertificateID expectedId = new CertificateID(GenerateCertIDToCheck(new AlgorithmIdentifier(new DerObjectIdentifier(I18N.strings.GetString("OCSPVerifier_DerObjectIdentifier")), DerNull.Instance), certToCheck));
+            if (!expectedId.SerialNumber.Equals(certId.SerialNumber))
             {
                 throw new Exception(I18N.strings.GetString("OCSPVerifier_SerialNumberMismatch"));
             }
-            if (!Arrays.AreEqual(cert1.GetIssuerNameHash(), certId.GetIssuerNameHash()))
+            if (!Arrays.AreEqual(expectedId.GetIssuerNameHash(), certId.GetIssuerNameHash()))
             {
                 throw new Exception(I18N.strings.GetString("OCSPVerifier_IssuerNameMismatch"));
             }
@@ -236,17 +234,17 @@ namespace Jaldelio.NDigitSign
         /// <summary>
         /// Generates a CertID to check from the certificate - for RFC 2560 - OCSP response handling
         /// </summary>
-        static CertID GenerateCertIDToCheck(AlgorithmIdentifier digestAlgorithm, X509Certificate issuerCert)
+        static CertID GenerateCertIDToCheck(AlgorithmIdentifier digestAlgorithm, X509Certificate cert)
         {
             try
             {
                 string digestName = digestAlgorithm.ObjectID.Id;
 
-                DerInteger serialNumber = new DerInteger(issuerCert.SerialNumber);
-                X509Name issuerName = issuerCert.IssuerDN;
+                DerInteger serialNumber = new DerInteger(cert.SerialNumber);
+                X509Name issuerName = cert.IssuerDN;
 
                 byte[] issuerNameHash = DigestUtilities.CalculateDigest(digestName, issuerName.GetEncoded());
-                byte[] issuerKey = AuthorityKeyIdentifier.GetInstance(Asn1Object.FromByteArray(issuerCert.GetExtensionValue(I18N.strings.GetString("OCSPVerifier_OID_2_5_29_35")).GetOctets())).GetKeyIdentifier();
+                byte[] issuerKey = AuthorityKeyIdentifier.GetInstance(Asn1Object.FromByteArray(cert.GetExtensionValue(I18N.strings.GetString("OCSPVerifier_OID_2_5_29_35")).GetOctets())).GetKeyIdentifier();
 
                 return new CertID(digestAlgorithm, new DerOctetString(issuerNameHash), new DerOctetString(issuerKey), serialNumber);
             }
