@@ -106,19 +106,19 @@ namespace Jaldelio.NDigitSign
         {
             get
             {
-                List<System.Security.Cryptography.X509Certificates.X509Certificate> l = new List<System.Security.Cryptography.X509Certificates.X509Certificate>();
+                List<System.Security.Cryptography.X509Certificates.X509Certificate> certificates = new List<System.Security.Cryptography.X509Certificates.X509Certificate>();
 
                 IX509Store store = cmsSignedData.GetCertificates(I18N.strings.GetString("Cert_SelectorCertificate"));
-                X509CertStoreSelector signer = new X509CertStoreSelector();
+                X509CertStoreSelector selector = new X509CertStoreSelector();
 
-                ICollection matches = store.GetMatches(signer);
+                ICollection matches = store.GetMatches(selector);
 
                 foreach (X509Certificate cert in matches)
                 {
-                    l.Add(new System.Security.Cryptography.X509Certificates.X509Certificate(cert.GetEncoded()));
+                    certificates.Add(new System.Security.Cryptography.X509Certificates.X509Certificate(cert.GetEncoded()));
                 }
 
-                return l;
+                return certificates;
             }
         }
 
@@ -154,17 +154,16 @@ namespace Jaldelio.NDigitSign
 
             SignerInformationStore signerInfos = cmsSignedData.GetSignerInfos();
             IX509Store certStore = cmsSignedData.GetCertificates(I18N.strings.GetString("Cert_SelectorCertificate"));
-            ICollection c = signerInfos.GetSigners();
+            ICollection signers = signerInfos.GetSigners();
             bool valid = true;
 
-            foreach (SignerInformation signer in c)
+            foreach (SignerInformation signer in signers)
             {
                 X509Certificate cert = GetCertificateFromSignerInformation(signer, certStore);
 
                 try
                 {
-                    bool temp = signer.Verify(cert);
-                    valid &= temp;
+                    valid &= signer.Verify(cert);
                 }
                 catch (Exception e)
                 {
@@ -211,17 +210,16 @@ namespace Jaldelio.NDigitSign
 
             SignerInformationStore signerInfos = verifier.GetSignerInfos();
             IX509Store certStore = verifier.GetCertificates(I18N.strings.GetString("Cert_SelectorCertificate"));
-            ICollection c = signerInfos.GetSigners();
+            ICollection signers = signerInfos.GetSigners();
             bool valid = true;
             
-            foreach (SignerInformation signer in c)
+            foreach (SignerInformation signer in signers)
             {
                 X509Certificate cert = GetCertificateFromSignerInformation(signer, certStore);
 
                 try
                 {
-                    bool temp = signer.Verify(cert);
-                    valid &= temp;
+                    valid &= signer.Verify(cert);
                 }
                 catch (Exception e)
                 {
@@ -247,11 +245,11 @@ namespace Jaldelio.NDigitSign
         private static X509Certificate GetCertificateFromSignerInformation(SignerInformation si, IX509Store store)
         {
             X509Certificate cert = null;
-            X509CertStoreSelector signer = new X509CertStoreSelector();
-            signer.Issuer = si.SignerID.Issuer;
-            signer.SerialNumber = si.SignerID.SerialNumber;
+            X509CertStoreSelector selector = new X509CertStoreSelector();
+            selector.Issuer = si.SignerID.Issuer;
+            selector.SerialNumber = si.SignerID.SerialNumber;
 
-            ICollection matches = store.GetMatches(signer);
+            ICollection matches = store.GetMatches(selector);
 
             if (matches.Count > 0)
             {

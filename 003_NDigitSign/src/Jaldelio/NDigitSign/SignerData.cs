@@ -55,11 +55,11 @@ namespace Jaldelio.NDigitSign
         {
             get
             {
-                X509CertStoreSelector signer = new X509CertStoreSelector();
-                signer.Issuer = signerInfo.SignerID.Issuer;
-                signer.SerialNumber = signerInfo.SignerID.SerialNumber;
+                X509CertStoreSelector selector = new X509CertStoreSelector();
+                selector.Issuer = signerInfo.SignerID.Issuer;
+                selector.SerialNumber = signerInfo.SignerID.SerialNumber;
 
-                IEnumerator e = cmsSignedData.GetCertificates(I18N.strings.GetString("Cert_SelectorCertificate")).GetMatches(signer).GetEnumerator();
+                IEnumerator e = cmsSignedData.GetCertificates(I18N.strings.GetString("Cert_SelectorCertificate")).GetMatches(selector).GetEnumerator();
                 e.MoveNext();
 
                 return ((X509Certificate)e.Current).SubjectDN.GetValueList(X509Name.CN)[0].ToString();
@@ -70,11 +70,11 @@ namespace Jaldelio.NDigitSign
         {
             get
             {
-                X509CertStoreSelector signer = new X509CertStoreSelector();
-                signer.Issuer = signerInfo.SignerID.Issuer;
-                signer.SerialNumber = signerInfo.SignerID.SerialNumber;
+                X509CertStoreSelector selector = new X509CertStoreSelector();
+                selector.Issuer = signerInfo.SignerID.Issuer;
+                selector.SerialNumber = signerInfo.SignerID.SerialNumber;
 
-                IEnumerator e = cmsSignedData.GetCertificates(I18N.strings.GetString("Cert_SelectorCertificate")).GetMatches(signer).GetEnumerator();
+                IEnumerator e = cmsSignedData.GetCertificates(I18N.strings.GetString("Cert_SelectorCertificate")).GetMatches(selector).GetEnumerator();
                 e.MoveNext();
 
                 return ((X509Certificate)e.Current).SubjectDN.ToString();
@@ -84,11 +84,11 @@ namespace Jaldelio.NDigitSign
         {
             get
             {
-                X509CertStoreSelector signer = new X509CertStoreSelector();
-                signer.Issuer = signerInfo.SignerID.Issuer;
-                signer.SerialNumber = signerInfo.SignerID.SerialNumber;
+                X509CertStoreSelector selector = new X509CertStoreSelector();
+                selector.Issuer = signerInfo.SignerID.Issuer;
+                selector.SerialNumber = signerInfo.SignerID.SerialNumber;
 
-                IEnumerator e = cmsSignedData.GetCertificates(I18N.strings.GetString("Cert_SelectorCertificate")).GetMatches(signer).GetEnumerator();
+                IEnumerator e = cmsSignedData.GetCertificates(I18N.strings.GetString("Cert_SelectorCertificate")).GetMatches(selector).GetEnumerator();
                 e.MoveNext();
 
                 return new X509Certificate2(((X509Certificate)e.Current).GetEncoded());
