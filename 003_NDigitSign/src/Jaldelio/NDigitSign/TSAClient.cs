@@ -79,23 +79,22 @@ namespace Jaldelio.NDigitSign {
       byte[] request_der = request.GetEncoded();
 
       //2. Establish connection to the TSA and send request
-      TimeStampResponse _response = new TimeStampResponse(getResponseStream(request_der));
+      TimeStampResponse response = new TimeStampResponse(getResponseStream(request_der));
 
       //  3. Validate the timestamp Response
-      _response.Validate(request);//会抛出异常 TSPValidationException
+      response.Validate(request);//会抛出异常 TSPValidationException
 
-      PkiFailureInfo information = _response.GetFailInfo();
-      int value1 = (information == null) ? 0 : information.IntValue;
-      if(value1 != 0) {
+      PkiFailureInfo information = response.GetFailInfo();
+      int failInfo = (information == null) ? 0 : information.IntValue;
+      if(failInfo != 0) {
         // Failed:
-        throw new System.Exception("TSA " + this.tsaURL + " returned error - " + value1);
+        throw new System.Exception("TSA " + this.tsaURL + " returned error - " + failInfo);
       } else {
-        TimeStampToken _timeStampToken = _response.TimeStampToken;
-        if(_timeStampToken == null) {
-          throw new System.Exception("Missing time stamp token, TSA " + this.tsaURL + " returned error - " + _response.GetStatusString());
+        TimeStampToken timeStampToken = response.TimeStampToken;
+        if(timeStampToken == null) {
+          throw new System.Exception("Missing time stamp token, TSA " + this.tsaURL + " returned error - " + response.GetStatusString());
         } else {
-          TimeStampTokenInfo timeStampTokenInfo = _timeStampToken.TimeStampInfo;
-          return _timeStampToken.GetEncoded();//返回时间戳响应码DER编码
+          return timeStampToken.GetEncoded();//返回时间戳响应码DER编码
         }
       }
     }
@@ -175,11 +174,11 @@ namespace Jaldelio.NDigitSign {
 
         //Read the response
         Stream responseStream = p_Response.GetResponseStream();
-        MemoryStream memroyStream = new MemoryStream();
+        MemoryStream memoryStream = new MemoryStream();
         byte[] buffer = new byte[1024];
         int read = 0;
         while((read = responseStream.Read(buffer, 0, buffer.Length)) > 0) {
-          memroyStream.Write(buffer, 0, read);
+          memoryStream.Write(buffer, 0, read);
         }
 
         //Close responseStream
@@ -189,7 +188,7 @@ namespace Jaldelio.NDigitSign {
 
 
         //Base64 decoding
-        byte[] rawstream = memroyStream.ToArray();
+        byte[] rawstream = memoryStream.ToArray();
         string headerContentTransferEncoding = p_Response.Headers["Content-Transfer-Encoding"];
         if(headerContentTransferEncoding != null && headerContentTransferEncoding.ToLower().Equals("base64")) {
           rawstream = Convert.FromBase64String(Encoding.UTF8.GetString(rawstream, 0, rawstream.Length));
