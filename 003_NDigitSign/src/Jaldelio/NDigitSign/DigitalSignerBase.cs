@@ -129,7 +129,7 @@ namespace Jaldelio.NDigitSign
         public byte[] Sign([In, MarshalAs(UnmanagedType.LPArray, SizeConst = 0)] byte[] data, 
             NCryptoki.Session session, NCryptoki.PrivateKey prikey,CertificateInfo certificate)
         {
-            byte[] signature1;
+            byte[] toSign;
             Org.BouncyCastle.Asn1.Cms.ContentInfo anteriorCms = null;
 
             if (this.Multisignature) 
@@ -156,7 +156,7 @@ namespace Jaldelio.NDigitSign
             }
             catch (Exception)
             { }
-            byte[] decryptedBytes;
+            byte[] signatureValue;
             Org.BouncyCastle.Asn1.DerSequence derSequence;
             Org.BouncyCastle.Asn1.X509.X509CertificateStructure certStruct;
             Org.BouncyCastle.Asn1.DerSet unsattributes;
@@ -207,7 +207,7 @@ namespace Jaldelio.NDigitSign
                 if (session.SignInit(NCryptoki.Mechanism.RSA_PKCS, prikey) != 0)
                     return null;
                 
-                signature1 = encodedDigestInfo.GetDerEncoded();
+                toSign = encodedDigestInfo.GetDerEncoded();
                
             }else
             {
@@ -219,7 +219,7 @@ namespace Jaldelio.NDigitSign
                     tempSha256.DoFinal(bytesTemp, 0);
 
                     attributes = new Org.BouncyCastle.Asn1.DerSet(BuildSignedAttributes(bytesTemp,certificate,this.cAdES));
-                    signature1 = attributes.GetDerEncoded();
+                    toSign = attributes.GetDerEncoded();
                 }
                 else
                 {
@@ -229,13 +229,13 @@ namespace Jaldelio.NDigitSign
                     tempSha1.DoFinal(bytesTemp, 0);
 
                     attributes = new Org.BouncyCastle.Asn1.DerSet(BuildSignedAttributes(bytesTemp,null,false));
-                    signature1 = attributes.GetDerEncoded();
+                    toSign = attributes.GetDerEncoded();
                 }
                 if (session.SignInit(new NCryptoki.Mechanism(mech, null), prikey) != 0)
                     return null;
             }
 
-            decryptedBytes = session.Sign(signature1);
+            signatureValue = session.Sign(toSign);
             derSequence = (Org.BouncyCastle.Asn1.DerSequence)Org.BouncyCastle.Asn1.Asn1Object.FromByteArray(certificate.rawValue);
             certStruct = Org.BouncyCastle.Asn1.X509.X509CertificateStructure.GetInstance(derSequence);
 
@@ -249,14 +249,14 @@ namespace Jaldelio.NDigitSign
                 {
                     BouncyCastleCrypto.Digests.Sha256Digest tempSha256 = new BouncyCastleCrypto.Digests.Sha256Digest();
                     digest = new byte[tempSha256.GetDigestSize()];
-                    tempSha256.BlockUpdate(decryptedBytes, 0, decryptedBytes.Length);
+                    tempSha256.BlockUpdate(signatureValue, 0, signatureValue.Length);
                     tempSha256.DoFinal(digest, 0);
                 }
                 else
                 {
                     BouncyCastleCrypto.Digests.Sha1Digest tempSha1 = new BouncyCastleCrypto.Digests.Sha1Digest();
                     digest = new byte[tempSha1.GetDigestSize()];
-                    tempSha1.BlockUpdate(decryptedBytes, 0, decryptedBytes.Length);
+                    tempSha1.BlockUpdate(signatureValue, 0, signatureValue.Length);
                     tempSha1.DoFinal(digest, 0);
                 }
 
@@ -272,7 +272,7 @@ namespace Jaldelio.NDigitSign
                 }
             }
 
-            Org.BouncyCastle.Asn1.Cms.SignerInfo signerInfo = new Org.BouncyCastle.Asn1.Cms.SignerInfo(sid, new Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier(messageDigestAlgorithm, Org.BouncyCastle.Asn1.DerNull.Instance), attributes, new Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier(digestEncryptionAlgorithm), new Org.BouncyCastle.Asn1.DerOctetString(decryptedBytes), unsattributes);
+            Org.BouncyCastle.Asn1.Cms.SignerInfo signerInfo = new Org.BouncyCastle.Asn1.Cms.SignerInfo(sid, new Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier(messageDigestAlgorithm, Org.BouncyCastle.Asn1.DerNull.Instance), attributes, new Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier(digestEncryptionAlgorithm), new Org.BouncyCastle.Asn1.DerOctetString(signatureValue), unsattributes);
 
             Org.BouncyCastle.Asn1.Asn1EncodableVector signerInfoVector = null;
             Org.BouncyCastle.Asn1.Asn1EncodableVector certificateVector = null;
@@ -298,19 +298,19 @@ namespace Jaldelio.NDigitSign
                 crlVector = null;
             }
 
-            bool addAlgorithm = false;
-            Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier tempAlgoritm = new Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier(messageDigestAlgorithm, Org.BouncyCastle.Asn1.DerNull.Instance);
+            bool algorithmPresent = false;
+            Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier digestAlgorithm = new Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier(messageDigestAlgorithm, Org.BouncyCastle.Asn1.DerNull.Instance);
             foreach (Org.BouncyCastle.Asn1.DerSequence algorithmObject in digestAlgorithmsVector)
 	        {
-                if (Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier.GetInstance(algorithmObject).ObjectID.Equals( tempAlgoritm.ObjectID))
+                if (Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier.GetInstance(algorithmObject).ObjectID.Equals( digestAlgorithm.ObjectID))
                 {
-             	    addAlgorithm = true;
+             	    algorithmPresent = true;
                     break;
                 }
 	        }
-            if (!addAlgorithm)
+            if (!algorithmPresent)
             {
-                digestAlgorithmsVector.Add(new Org.BouncyCastle.Asn1.Asn1Encodable[] { tempAlgoritm });
+                digestAlgorithmsVector.Add(new Org.BouncyCastle.Asn1.Asn1Encodable[] { digestAlgorithm });
             }
 
             signerInfoVector.Add(new Org.BouncyCastle.Asn1.Asn1Encodable[] { signerInfo });
@@ -318,10 +318,10 @@ namespace Jaldelio.NDigitSign
 
             if (this.addCACertificate)
             {
-                System.Security.Cryptography.X509Certificates.X509Certificate2 tempData = new System.Security.Cryptography.X509Certificates.X509Certificate2(certificate.rawValue);
+                System.Security.Cryptography.X509Certificates.X509Certificate2 signerCert = new System.Security.Cryptography.X509Certificates.X509Certificate2(certificate.rawValue);
                 System.Security.Cryptography.X509Certificates.X509Store store = new System.Security.Cryptography.X509Certificates.X509Store(System.Security.Cryptography.X509Certificates.StoreName.Root,System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser);
                 store.Open(System.Security.Cryptography.X509Certificates.OpenFlags.ReadOnly);
-                foreach (System.Security.Cryptography.X509Certificates.X509Certificate2 mCertificate in store.Certificates.Find(System.Security.Cryptography.X509Certificates.X509FindType.FindBySubjectDistinguishedName, tempData.IssuerName.Name, false))
+                foreach (System.Security.Cryptography.X509Certificates.X509Certificate2 mCertificate in store.Certificates.Find(System.Security.Cryptography.X509Certificates.X509FindType.FindBySubjectDistinguishedName, signerCert.IssuerName.Name, false))
                 {
                     derSequence = (Org.BouncyCastle.Asn1.DerSequence)Org.BouncyCastle.Asn1.Asn1Object.FromByteArray(mCertificate.GetRawCertData());
                     certificateVector.Add(new Org.BouncyCastle.Asn1.Asn1Encodable[] { derSequence });
@@ -370,16 +370,16 @@ namespace Jaldelio.NDigitSign
             return hashCode;
         }
 
-        private Org.BouncyCastle.Asn1.Asn1EncodableVector BuildTimeStampAttributes(byte[] digest)
+        private Org.BouncyCastle.Asn1.Asn1EncodableVector BuildTimeStampAttributes(byte[] timeStampToken)
         {
 
-            if (digest == null)
+            if (timeStampToken == null)
             {
                 return null;
             }
 
             string contentType = "1.3.6.1.4.1.311.16.4";
-            Org.BouncyCastle.Asn1.Asn1InputStream tempstream = new Org.BouncyCastle.Asn1.Asn1InputStream(new System.IO.MemoryStream(digest));
+            Org.BouncyCastle.Asn1.Asn1InputStream tempstream = new Org.BouncyCastle.Asn1.Asn1InputStream(new System.IO.MemoryStream(timeStampToken));
             Org.BouncyCastle.Asn1.Asn1EncodableVector uSigVector = new Org.BouncyCastle.Asn1.Asn1EncodableVector(new Org.BouncyCastle.Asn1.Asn1Encodable[] { });
             Org.BouncyCastle.Asn1.Asn1EncodableVector v = new Org.BouncyCastle.Asn1.Asn1EncodableVector(new Org.BouncyCastle.Asn1.Asn1Encodable[] { });
 
