@@ -17,11 +17,11 @@ namespace Jaldelio.NDigitSign
 	{
         public CertificateInfo Select(Session session)
         {
-            CryptokiCollection c = new CryptokiCollection();
-            c.Add(new ObjectAttribute(CKA.CLASS, CryptokiObject.CKO_CERTIFICATE));
-            c.Add(new ObjectAttribute(CKA.CERTIFICATE_TYPE, Certificate.CKC_X_509));
+            CryptokiCollection template = new CryptokiCollection();
+            template.Add(new ObjectAttribute(CKA.CLASS, CryptokiObject.CKO_CERTIFICATE));
+            template.Add(new ObjectAttribute(CKA.CERTIFICATE_TYPE, Certificate.CKC_X_509));
 
-            CryptokiCollection certs = session.Objects.Find(c, 100);
+            CryptokiCollection certs = session.Objects.Find(template, 100);
 
             if (certs.Count == 0)
                 return null;
