@@ -204,7 +204,7 @@ namespace Jaldelio.NDigitSign
                     Org.BouncyCastle.Asn1.X509.X509ObjectIdentifiers.IdSha1, Org.BouncyCastle.Asn1.DerNull.Instance), bytesTemp);
                 }
                 
-                if (session.SignInit(NCryptoki.Mechanism.RSA_PKCS, prikey) != 0)
+                if (session.SignInit(NCryptoki.Mechanism.RSA_PKCS, prikey) != NCryptoki.CryptokiException.CKR_OK)
                     return null;
                 
                 toSign = encodedDigestInfo.GetDerEncoded();
@@ -231,7 +231,7 @@ namespace Jaldelio.NDigitSign
                     attributes = new Org.BouncyCastle.Asn1.DerSet(BuildSignedAttributes(bytesTemp,null,false));
                     toSign = attributes.GetDerEncoded();
                 }
-                if (session.SignInit(new NCryptoki.Mechanism(mech, null), prikey) != 0)
+                if (session.SignInit(new NCryptoki.Mechanism(mech, null), prikey) != NCryptoki.CryptokiException.CKR_OK)
                     return null;
             }
 
